@@ -1,0 +1,12 @@
+namespace NovelGeneralFactoryNS
+{
+    public class DllMain
+    {
+        public NovelGeneralCreatorNS.INovelGeneralCreator CreateGFCreator()
+        {
+            // A new creator is built on every call; nothing is cached.
+            NovelQAFusionRegistActivityNS.NovelGFCreator creator = new NovelQAFusionRegistActivityNS.NovelGFCreator();
+            return creator;
+        }
+    }
+}
