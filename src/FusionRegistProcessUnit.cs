@@ -1,37 +1,26 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using NovelGeneralCreator;
-using NovelCIT_ProductQA_Activity;
 using NovelProtocolInterface;
 using System.Windows;
 using System.IO;
 using NovelImageObjectNS;
 using Dicom;
-using Novel.NovelInterface;
 using DicomFileAPI;
 using System.Drawing.Imaging;
-using Dicom.Imaging;
 using System.IO.Compression;
 
-using NovelQCPreProcessInterface;
-using NovelQCPreProcessProduct;
-using NovelThreadControl;
-using MPHReconLogicFlow;
 using AlgorithCSWrapper;
 using System.Runtime.InteropServices;
 using OpenCvSharp;
 using NovelSettings_ININS;
 using System.Diagnostics;
-using NovelPathHelperNS;
 using TomoRecon;
 
 using NovelMedicalPlatformConfigNS;
-using NovelBusMessageDefine;
 using System.ServiceModel;
 
 using NovelBusInterface;
-using Novel_Service;
 using System.Runtime.InteropServices.ComTypes;
 
 using Utils2020;
@@ -696,10 +685,8 @@ namespace NovelQAFusionRegistActivityNS
             {
                 param.rotatedSuggestedGrid.fXCorr = 0;
                 float pitch2 = Convert.ToSingle(Math.Atan2(param.fusionRegMatrix.fRoated12 * Math.PI / 180.0, param.fusionRegMatrix.fRoated22 * Math.PI / 180.0)*180.0 / Math.PI);
-                // corrValueY is in radians, yet it is scaled again by PI/180 before Sin. The
-                // product therefore differs from sin(corrValueY) * pitch2. Any change here shifts
-                // the stored Z rotation.
-                param.rotatedSuggestedGrid.fZCorr = Convert.ToSingle(Math.Sin(corrValueY * Math.PI / 180.0)) * pitch2;
+                // corrValueY is already in radians, so it goes to Sin as it is.
+                param.rotatedSuggestedGrid.fZCorr = Convert.ToSingle(Math.Sin(corrValueY)) * pitch2;
             }
             else
             {

@@ -1,4 +1,3 @@
-using MPHReconLogicFlow;
 using NovelBusInterface;
 using NovelGeneralActivity;
 using NovelImageObjectNS;

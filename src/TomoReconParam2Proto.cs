@@ -1,4 +1,3 @@
-using NovelImageObject;
 using NovelPathHelper;
 using System;
 using System.Collections.Generic;

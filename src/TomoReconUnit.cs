@@ -1,6 +1,4 @@
-using NovelGeneralActivityNS;
 using NovelImageObjectNS;
-using NovelPathHelperNS;
 using System;
 using System.IO;
 using TomoRecon;
