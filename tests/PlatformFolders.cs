@@ -10,7 +10,7 @@ namespace NovelQAFusionRegistActivityNS.Tests
     /// Lays out the platform's folders: a Bin working directory with Config beside it, and each shipped
     /// template at the exact path the code builds (on Linux a file name holding backslashes).
     /// </summary>
-    public class PlatformFolders
+    public class PlatformFolders : IDisposable
     {
         public PlatformFolders()
         {
@@ -34,6 +34,12 @@ namespace NovelQAFusionRegistActivityNS.Tests
                 }
             }
             Directory.SetCurrentDirectory(Bin);
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            Directory.Delete(Root, true);
         }
 
         public string Root { get; }
