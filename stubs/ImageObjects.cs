@@ -114,8 +114,9 @@ namespace NovelImageObjectNS
 
         internal static T[] BytesTo<T>(byte[] bytes) where T : struct
         {
-            T[] values = new T[bytes.Length / System.Runtime.InteropServices.Marshal.SizeOf(typeof(T))];
-            Buffer.BlockCopy(bytes, 0, values, 0, values.Length * System.Runtime.InteropServices.Marshal.SizeOf(typeof(T)));
+            int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(T));
+            T[] values = new T[bytes.Length / size];
+            Buffer.BlockCopy(bytes, 0, values, 0, values.Length * size);
             return values;
         }
     }

@@ -106,7 +106,7 @@ namespace NovelImageObjectNS
             Dictionary<uint, object> dataset = new Dictionary<uint, object>();
             while (pos + 8 <= end)
             {
-                uint tag = (uint)BitConverter.ToUInt16(data, pos) << 16 | BitConverter.ToUInt16(data, pos + 2);
+                uint tag = ReadTag(data, pos);
                 pos += 4;
                 if (tag == 0xFFFEE00D)
                 {
@@ -148,7 +148,7 @@ namespace NovelImageObjectNS
             int end = length == UndefinedLength ? data.Length : pos + (int)length;
             while (pos + 8 <= end)
             {
-                uint tag = (uint)BitConverter.ToUInt16(data, pos) << 16 | BitConverter.ToUInt16(data, pos + 2);
+                uint tag = ReadTag(data, pos);
                 uint itemLength = BitConverter.ToUInt32(data, pos + 4);
                 pos += 8;
                 if (tag == 0xFFFEE0DD)
@@ -163,6 +163,12 @@ namespace NovelImageObjectNS
                 pos = end;
             }
             return items;
+        }
+
+        /// <summary>Group in the high 16 bits, element in the low.</summary>
+        private static uint ReadTag(byte[] data, int pos)
+        {
+            return (uint)BitConverter.ToUInt16(data, pos) << 16 | BitConverter.ToUInt16(data, pos + 2);
         }
 
         public static string Text(Dictionary<uint, object> dataset, uint tag)
@@ -217,8 +223,14 @@ namespace NovelImageObjectNS
             {
                 inst.PixelSpacing = spacing.Select(value => double.Parse(value, CultureInfo.InvariantCulture)).ToArray();
             }
-            if (Text(ds, 0x00281052) != null) inst.TagValues[DicomTag.RescaleIntercept] = Text(ds, 0x00281052);
-            if (Text(ds, 0x00281053) != null) inst.TagValues[DicomTag.RescaleSlope] = Text(ds, 0x00281053);
+            foreach (DicomTag tag in new[] { DicomTag.RescaleIntercept, DicomTag.RescaleSlope })
+            {
+                string value = Text(ds, (uint)tag.Group << 16 | tag.Element);
+                if (value != null)
+                {
+                    inst.TagValues[tag] = value;
+                }
+            }
 
             int frameBytes = inst.Width * inst.Height * Math.Max(1, (UShorts(ds, 0x00280100)?[0] ?? 16) / 8);
             int[][] vectors = FrameVectors.Select(tag => UShorts(ds, tag)).ToArray();
