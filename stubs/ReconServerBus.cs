@@ -88,8 +88,9 @@ namespace NovelBusInterface
         }
 
         /// <summary>
-        /// Backprojects views of Width x Height float32 projections (rows are slices) over a circular orbit into a
-        /// Width x Width x Height float32 volume written beside them; Failed when the projections are missing or short.
+        /// Backprojects views of Width x Height float32 projections over a circular orbit into a Width x Width x Height
+        /// float32 volume written beside them, projection row r into slice Height - 1 - r, as the volume's first slice
+        /// lies at the far end of the detector; Failed when the projections are missing or short.
         /// </summary>
         private static ReconResult_Proto Reconstruct(string folder, string reconID, string projectionFile, FilterParam_Proto filter,
                                                      int views, double arc, double startAngle)
@@ -124,7 +125,7 @@ namespace NovelBusInterface
                         double weight = bin - left;
                         for (int z = 0; z < height; z++)
                         {
-                            int row = view * frameSize + z * width + left;
+                            int row = view * frameSize + (height - 1 - z) * width + left;
                             volume[(z * width + y) * width + x] += (float)(((1 - weight) * projections[row] + weight * projections[row + 1]) / views);
                         }
                     }
