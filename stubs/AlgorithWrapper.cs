@@ -1,5 +1,5 @@
 // Stand-in for the native SPECT/CT registration DLL and its C# wrapper (AlgorithCSWrapper.AlgorithWrapper).
-// It registers plainly: the NM-to-CT translation between the intensity-weighted centroids of the two raw
+// It registers plainly: the NM-to-CT translation between the centroids of the hot objects in the two raw
 // float32 volumes named in the .par input file, with an identity rotation.
 using System;
 using System.Collections.Generic;
@@ -66,8 +66,9 @@ namespace AlgorithCSWrapper
         }
 
         /// <summary>
-        /// The intensity-weighted centroid in patient mm of the volume whose keys start with prefix: voxel offsets
-        /// from its position, the volume centre; intensities are taken above the volume's minimum.
+        /// The centroid of the hot object in patient mm of the volume whose keys start with prefix: voxel offsets from
+        /// its position, the volume centre, each voxel weighted by how far it lies above the midpoint between the
+        /// volume's minimum and maximum, and not at all below it.
         /// </summary>
         private static double[] Centroid(Dictionary<string, string> par, string prefix)
         {
@@ -86,16 +87,19 @@ namespace AlgorithCSWrapper
                 Buffer.BlockCopy(bytes, offset, volume, 0, volume.Length * sizeof(float));
 
                 float minimum = volume.Length == 0 ? 0f : float.MaxValue;
+                float maximum = volume.Length == 0 ? 0f : float.MinValue;
                 foreach (float value in volume)
                 {
                     minimum = Math.Min(minimum, value);
+                    maximum = Math.Max(maximum, value);
                 }
+                double midpoint = (minimum + (double)maximum) / 2;
                 double total = 0;
                 double[] sums = new double[3];
                 for (int i = 0; i < volume.Length; i++)
                 {
                     int[] index = { i % dims[0], i / dims[0] % dims[1], i / (dims[0] * dims[1]) };
-                    double weight = volume[i] - minimum;
+                    double weight = Math.Max(0, volume[i] - midpoint);
                     total += weight;
                     for (int axis = 0; axis < 3; axis++)
                     {
