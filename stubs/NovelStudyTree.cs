@@ -45,6 +45,7 @@ namespace NovelImageObjectNS
                         m_series[seriesInstanceUID] = series;
                     }
                     series.AddSubImageContainer(inst);
+                    series._SubImageContainers.Sort((a, b) => ((NovelInstance)a).InstanceNumber.CompareTo(((NovelInstance)b).InstanceNumber));
                     m_instances[sopInstanceUID] = inst;
                 }
                 listInstances.Add(inst);
