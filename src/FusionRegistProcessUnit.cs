@@ -293,16 +293,11 @@ namespace NovelQAFusionRegistActivityNS
                 BackDataResult[i] = (float)((float)(PixelOri[i]));
             }
 
-            // An existing file is left untouched and true is still returned, so stale data under
-            // the same name is used as-is.
-            if (!File.Exists(strFilePath))       //不存在的时候写入，否者覆盖
+            using (BinaryWriter binWriter = new BinaryWriter(File.Open(strFilePath, FileMode.Create)))       //不存在的时候写入，否者覆盖
             {
-                using (BinaryWriter binWriter = new BinaryWriter(File.Open(strFilePath, FileMode.Create)))
-                {
-                    byte[] data = new byte[nVolumn * 4];
-                    System.Buffer.BlockCopy(BackDataResult, 0, data, 0, data.Length);
-                    binWriter.Write(data);
-                }
+                byte[] data = new byte[nVolumn * 4];
+                System.Buffer.BlockCopy(BackDataResult, 0, data, 0, data.Length);
+                binWriter.Write(data);
             }
             return true;
         }
