@@ -270,9 +270,8 @@ namespace NovelQAFusionRegistActivityNS
 
                 float[] orientationFlagVec = { fVecZ[0], fVecZ[1], fVecZ[2] };
 
-                // Summing the z parts tests whether the unit vectors point opposite along z, to
-                // within 1e-6.
-                if (Math.Abs(subVec[2] + orientationFlagVec[2]) < 0.000001)
+                // The slice step runs against the normal when their dot product is negative.
+                if (subVec[0] * orientationFlagVec[0] + subVec[1] * orientationFlagVec[1] + subVec[2] * orientationFlagVec[2] < 0)
                 {
                     bFlag = true;
                 }

@@ -48,6 +48,15 @@ namespace NovelQAFusionRegistActivityNS.Tests
             Assert.False(ImageCenerPos.IsInvertZCT(First(CTSeries(2))));
             Assert.False(ImageCenerPos.IsInvertZCT(First(CTSeries(-2, "MR"))));
 
+            // Sagittal slices whose normal is -x, stepping along -x: the z parts are both zero.
+            NovelSeries sagittal = CTSeries(0);
+            foreach (NovelInstance slice in sagittal._SubImageContainers)
+            {
+                slice.ImageOrientationPatient = new[] { "0", "1", "0", "0", "0", "-1" };
+                slice.ImagePositionPatient = new[] { (-2 * slice.InstanceNumber).ToString(), "-240", "10" };
+            }
+            Assert.False(ImageCenerPos.IsInvertZCT(First(sagittal)));
+
             var sorted = new List<NovelInstance>();
             NovelInstance inverted = First(CTSeries(-2));
             Assert.True(ImageCenerPos.GetCTDataLPH(inverted, inverted.GetFrame_CT(), ref sorted));
