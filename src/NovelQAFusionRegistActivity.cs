@@ -30,7 +30,7 @@ namespace NovelQAFusionRegistActivityNS
         public FusionRegistProcessUnit FusionRegistUnit => m_fusionRegistUnit;
 
         private System.Collections.Generic.List<NovelInstance>
-            m_oriImageInstList = new System.Collections.Generic.List<NovelInstance>() { null, null };
+            m_oriImageInstList = new System.Collections.Generic.List<NovelInstance>();
         public System.Collections.Generic.List<NovelInstance> OriImageInstList => m_oriImageInstList;
 
         /// <summary>
