@@ -1,6 +1,7 @@
 using NovelImageObjectNS;
 using System;
 using System.IO;
+using System.Linq;
 using TomoRecon;
 using Utils2020;
 
@@ -50,9 +51,8 @@ namespace NovelQAFusionRegistActivityNS
             reconProto.OSEMParam.FPrjSliceThickness = Convert.ToSingle(inst.PixelSpacing[0]);
             int iMulFactor = 1;
             // A rotation direction containing "CW" makes the arc negative, so reconstruction runs
-            // the orbit the other way. The [0] index is not null-guarded, so an empty rotation
-            // list throws here.
-            if (true == inst?.nMTomoAcquisitionModule?.listRotationInfoItemSQ[0]?.RotationDirection?.Contains("CW"))
+            // the orbit the other way.
+            if (true == inst?.nMTomoAcquisitionModule?.listRotationInfoItemSQ?.FirstOrDefault()?.RotationDirection?.Contains("CW"))
             {
                 iMulFactor = -1;
             }
@@ -139,7 +139,7 @@ namespace NovelQAFusionRegistActivityNS
             reconProto.FBPParam.FPrjBinSize = Convert.ToSingle(inst.PixelSpacing[1]);
             reconProto.FBPParam.FPrjSliceThickness = Convert.ToSingle(inst.PixelSpacing[0]);
             int iMulFactor = 1;
-            if (true == inst?.nMTomoAcquisitionModule?.listRotationInfoItemSQ[0]?.RotationDirection?.Contains("CW"))
+            if (true == inst?.nMTomoAcquisitionModule?.listRotationInfoItemSQ?.FirstOrDefault()?.RotationDirection?.Contains("CW"))
             {
                 iMulFactor = -1;
             }

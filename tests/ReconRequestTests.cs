@@ -81,6 +81,17 @@ namespace NovelQAFusionRegistActivityNS.Tests
         }
 
         [Fact]
+        public void AnInstanceWithoutRotationInfoStillGetsOsemAndFbpRequests()
+        {
+            NovelInstance noRotation = TestImages.NMTomo(1, "360", "CW");
+            noRotation.nMTomoAcquisitionModule.listRotationInfoItemSQ.Clear();
+            string path = "";
+            Assert.Equal(0f, Prepare(noRotation, NMTomoReconType.OSEM_RECON_METHOD, ref path, out _).OSEMParam.FAngleRangeOfSimpleOrbit);
+            path = "";
+            Assert.Equal(0, Prepare(noRotation, NMTomoReconType.FBP_RECON_METHOD, ref path, out _).FBPParam.NAngleRangeOfSimpleOrbit);
+        }
+
+        [Fact]
         public void ComplexOrbitWritesTheOrbitFileOrFallsBackToTheSimpleOrbit()
         {
             string folder = Path.Combine(m_folders.Root, "orbit") + "/";
