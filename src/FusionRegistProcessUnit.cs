@@ -390,8 +390,8 @@ namespace NovelQAFusionRegistActivityNS
         private bool SaveReconData(string strFilePath)
         {
             m_logger.info("ReconDataPath: " + strFilePath);
-            // This is empty until ReconComplete reports success, so Calculate fails if it runs
-            // before the recon result arrives.
+            // DoRecon empties this and ReconComplete sets it on success, so Calculate fails if it
+            // runs before the recon result arrives.
             if (string.Empty == m_strReconedFilePath)
             {
                 return false;
@@ -1062,6 +1062,8 @@ namespace NovelQAFusionRegistActivityNS
         // 重建
         public bool DoRecon()
         {
+            // A new recon drops the previous result, so a failed or pending one leaves none.
+            m_strReconedFilePath = "";
             // The recon directory comes from an asynchronous query. When it is missing, the query
             // is re-sent and this attempt is dropped, so the caller must try again later.
             if (m_strPartialReconPath == null)
