@@ -1,5 +1,6 @@
 using NovelPathHelper;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows;
@@ -406,24 +407,23 @@ namespace NovelQAFusionRegistActivityNS
                                         break;
                                     case FusionRegist_Setting.FusionRegist_CTPixelSizex:
                                         // F9 always gives nine decimals, e.g. 1.25 becomes
-                                        // "1.250000000"; the current culture decides the decimal
-                                        // separator.
-                                        sw.Write(string.Format("{0:F9}", param.fCTPixelSizex));
+                                        // "1.250000000", always with a decimal point.
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTPixelSizex));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_CTPixelSizey:
-                                        sw.Write(string.Format("{0:F9}", param.fCTPixelSizey));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTPixelSizey));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_CTPixelSizez:
-                                        sw.Write(string.Format("{0:F9}", param.fCTPixelSizez));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTPixelSizez));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_CTPositionx:
-                                        sw.Write(string.Format("{0:F9}", param.fCTPositionx));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTPositionx));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_CTPositiony:
-                                        sw.Write(string.Format("{0:F9}", param.fCTPositiony));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTPositiony));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_CTPositionz:
-                                        sw.Write(string.Format("{0:F9}", param.fCTPositionz));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTPositionz));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_SPECTDataFileName:  //SpectFile
                                         sw.Write(param.strSPECTDataFileName);
@@ -444,22 +444,22 @@ namespace NovelQAFusionRegistActivityNS
                                         sw.Write(param.nSPECTFrames);
                                         break;
                                     case FusionRegist_Setting.FusionRegist_SPECTPixelSizex:
-                                        sw.Write(string.Format("{0:F9}", param.fSPECTPixelSizex));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSPECTPixelSizex));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_SPECTPixelSizey:
-                                        sw.Write(string.Format("{0:F9}", param.fSPECTPixelSizey));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSPECTPixelSizey));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_SPECTPixelSizez:
-                                        sw.Write(string.Format("{0:F9}", param.fSPECTPixelSizez));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSPECTPixelSizez));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_SPECTPositionx:
-                                        sw.Write(string.Format("{0:F9}", param.fSPECTPositionx));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSPECTPositionx));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_SPECTPositiony:
-                                        sw.Write(string.Format("{0:F9}", param.fSPECTPositiony));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSPECTPositiony));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_SPECTPositionz:
-                                        sw.Write(string.Format("{0:F9}", param.fSPECTPositionz));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSPECTPositionz));
                                         break;
                                     case FusionRegist_Setting.FusionRegist_OutputDataOffSet:
                                         sw.Write(param.nOutputDataOffSet);

@@ -3,6 +3,7 @@
 // float32 volumes named in the .par input file, with an identity rotation.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -75,8 +76,8 @@ namespace AlgorithCSWrapper
             try
             {
                 int[] dims = { Convert.ToInt32(par[prefix + "XDimSize"]), Convert.ToInt32(par[prefix + "YDimSize"]), Convert.ToInt32(par[prefix + "Frames"]) };
-                double[] spacing = { Convert.ToDouble(par[prefix + "PixelSizex"]), Convert.ToDouble(par[prefix + "PixelSizey"]), Convert.ToDouble(par[prefix + "PixelSizez"]) };
-                double[] position = { Convert.ToDouble(par[prefix + "Positionx"]), Convert.ToDouble(par[prefix + "Positiony"]), Convert.ToDouble(par[prefix + "Positionz"]) };
+                double[] spacing = { Convert.ToDouble(par[prefix + "PixelSizex"], CultureInfo.InvariantCulture), Convert.ToDouble(par[prefix + "PixelSizey"], CultureInfo.InvariantCulture), Convert.ToDouble(par[prefix + "PixelSizez"], CultureInfo.InvariantCulture) };
+                double[] position = { Convert.ToDouble(par[prefix + "Positionx"], CultureInfo.InvariantCulture), Convert.ToDouble(par[prefix + "Positiony"], CultureInfo.InvariantCulture), Convert.ToDouble(par[prefix + "Positionz"], CultureInfo.InvariantCulture) };
                 byte[] bytes = File.ReadAllBytes(par[prefix + "FileName"]);
                 int offset = Convert.ToInt32(par[prefix + "DataOffSet"]);
                 float[] volume = new float[dims[0] * dims[1] * dims[2]];
