@@ -229,9 +229,9 @@ namespace NovelQAFusionRegistActivityNS
             strCorrActions = null;
             foreach (string str in strList)
             {
-                // The sign is kept, so negative counts print as e.g. "-0.667". "F3" follows the
-                // current culture's decimal separator.
-                strCorrActions += str + fCircles.ToString("F3") + "圈" + Environment.NewLine;
+                // The direction text carries the sign, so the count is printed without it. "F3"
+                // follows the current culture's decimal separator.
+                strCorrActions += str + Math.Abs(fCircles).ToString("F3") + "圈" + Environment.NewLine;
             }
         }
     }

@@ -113,7 +113,7 @@ namespace NovelQAFusionRegistActivityNS.Tests
             var grid = new SuggestedCorrectionsGrid { fXCorr = -1.0f, fYCorr = 3.0f };
             Assert.True(CalElectromechanicalResults.CalSuggestedCorrActions(ref grid, true));
             string newLine = System.Environment.NewLine;
-            Assert.Equal("A、C逆时针旋转-0.667圈" + newLine + "B、D顺时针旋转-0.667圈" + newLine, grid.strXCorrActions);
+            Assert.Equal("A、C逆时针旋转0.667圈" + newLine + "B、D顺时针旋转0.667圈" + newLine, grid.strXCorrActions);
             Assert.Equal("EFGH逆时针旋转1.500圈" + newLine, grid.strYCorrActions);
 
             grid = new SuggestedCorrectionsGrid { fXCorr = 0f, fYCorr = 0f };
@@ -128,7 +128,7 @@ namespace NovelQAFusionRegistActivityNS.Tests
             var grid = new SuggestedCorrectionsGrid { fXCorr = 0.4f, fYCorr = -0.57f, strZCorrActions = "as before" };
             Assert.True(CalElectromechanicalResults.CalSuggestedCorrActions(ref grid, false));
             Assert.StartsWith("E、G逆时针旋转2.000圈", grid.strXCorrActions);
-            Assert.StartsWith("A、D逆时针旋转-2.000圈", grid.strYCorrActions);
+            Assert.StartsWith("A、D逆时针旋转2.000圈", grid.strYCorrActions);
             Assert.Equal("as before", grid.strZCorrActions);
         }
 
