@@ -354,10 +354,9 @@ namespace NovelQAFusionRegistActivityNS
 
             try
             {
-                // Reads the template with the system ANSI code page, while GetReconType reads the
-                // same file as UTF-8. The writer uses StreamWriter's default UTF-8, so non-ASCII
-                // template text is re-encoded.
-                using (StreamReader sr = new StreamReader(strFileName, Encoding.Default))
+                // Reads the template as UTF-8, as GetReconType does; the writer uses StreamWriter's
+                // default UTF-8, so copied text keeps its characters.
+                using (StreamReader sr = new StreamReader(strFileName, Encoding.GetEncoding("UTF-8")))
                 {
                     // Creates strFilePath, or overwrites it if it exists.
                     using (StreamWriter sw = new StreamWriter(strFilePath))
