@@ -37,7 +37,7 @@ namespace NovelQAFusionRegistActivityNS
         /// Unique client id sent with the recon query; replies whose QuerierID does not match are
         /// ignored.
         /// </summary>
-        private readonly string m_strUID = @"Client_" + DateTime.Now.ToString(@"yyyyMMddhhmmssfff") + string.Format(@"_{0:D}", m_random.Next());
+        private readonly string m_strUID = @"Client_" + DateTime.Now.ToString(@"yyyyMMddHHmmssfff") + string.Format(@"_{0:D}", m_random.Next());
         public string ClientID => m_strUID;
         #endregion
 

@@ -28,7 +28,7 @@ namespace NovelQAFusionRegistActivityNS
             // The ID is "PHReconID_", then the 17-digit time stamp from the format string, then
             // "_" and a non-negative int from Random.Next(). The random suffix is what keeps two
             // requests made in the same millisecond apart.
-            reconProto.ReconID = string.Format("PHReconID_{0:S}_{1:D}", DateTime.Now.ToString("yyyyMMddhhmmssfff"), m_random.Next());
+            reconProto.ReconID = string.Format("PHReconID_{0:S}_{1:D}", DateTime.Now.ToString("yyyyMMddHHmmssfff"), m_random.Next());
             reconProto.Manufacture = "Manufacture";
             // Attenuation and scatter correction are switched off here. The AC and SC sub-messages
             // below are still attached, empty, so both fields are present in the request.
@@ -853,7 +853,7 @@ namespace NovelQAFusionRegistActivityNS
             proto.Age = param.Age;
 
             // Same ID scheme as the tomography request, with the "MPHReconID_" prefix.
-            reconProto.ReconID = string.Format("MPHReconID_{0:S}_{1:D}", DateTime.Now.ToString("yyyyMMddhhmmssfff"), m_random.Next());
+            reconProto.ReconID = string.Format("MPHReconID_{0:S}_{1:D}", DateTime.Now.ToString("yyyyMMddHHmmssfff"), m_random.Next());
             reconProto.ReconParam = proto;
 
             //衰减校正参数
