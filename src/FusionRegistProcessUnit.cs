@@ -1102,9 +1102,10 @@ namespace NovelQAFusionRegistActivityNS
                 return false;
             }
 
-            // The return value is ignored, so a failed projection write still sends the recon
-            // command.
-            SaveInputSpectFile(inputParamFilePath, m_instSpect, bOneDet);
+            if (!SaveInputSpectFile(inputParamFilePath, m_instSpect, bOneDet))
+            {
+                return false;
+            }
 
             BusMessage busMessage = new BusMessage();
 
@@ -1132,7 +1133,10 @@ namespace NovelQAFusionRegistActivityNS
                 return false;
             }
 
-            SaveInputSpectFile(inputParamFilePath, m_instSpect, false);
+            if (!SaveInputSpectFile(inputParamFilePath, m_instSpect, false))
+            {
+                return false;
+            }
 
             BusMessage busMessage = new BusMessage();
 
