@@ -61,14 +61,12 @@ namespace NovelQAFusionRegistActivityNS
             {
                 case TomoRecon.NMTomoReconType.FBP_RECON_METHOD:
                     {
-                        // The result of the template read is not checked here either, so this
-                        // method returns true whether or not the FBP template was found.
-                        ParseFPBParam(ref reconProto);
+                        if (!ParseFPBParam(ref reconProto)) { return false; }
                         break;
                     }
                 case TomoRecon.NMTomoReconType.OSEM_RECON_METHOD:
                     {
-                        ParseOSEMParam(ref reconProto);
+                        if (!ParseOSEMParam(ref reconProto)) { return false; }
 
                         break;
                     }
@@ -98,9 +96,7 @@ namespace NovelQAFusionRegistActivityNS
             //FBP重建参数
             TomoRecon.FBPReconParam fbpParam = new TomoRecon.FBPReconParam();
             FBPReconParam_Proto fbpProto = new FBPReconParam_Proto();
-            // The bool result is ignored. When the file is missing, fbpProto is filled from a
-            // default-constructed FBPReconParam.
-            ParseFBPParam(ref fbpParam);
+            if (!ParseFBPParam(ref fbpParam)) { return false; }
             ParseFBPProto(ref fbpProto, fbpParam);
             reconProto.FBPParam = fbpProto;
             //OSEM参数为空，保持参数完整性
@@ -124,7 +120,7 @@ namespace NovelQAFusionRegistActivityNS
             // This is the overload that reads the OSEM template. The outer method with the same
             // name takes the request message instead, so overload resolution depends on the ref
             // argument type.
-            ParseOSEMParam(ref osemParam);
+            if (!ParseOSEMParam(ref osemParam)) { return false; }
             ParseOSEMProto(ref osemProto, osemParam);
             reconProto.OSEMParam = osemProto;
             return true;

@@ -174,7 +174,7 @@ namespace NovelQAFusionRegistActivityNS
                               NovelInstance inst, NMTomoReconType reconType)
         {
             // 转换重建参数
-            TomoReconParam2Proto.ParseReconParam2ProtocolBuffer(reconType, ref reconProto);
+            if (!TomoReconParam2Proto.ParseReconParam2ProtocolBuffer(reconType, ref reconProto)) { return false; }
             // 依赖模块的文件存储路径
             string strOrbitFilePath = strFullPath;
 
