@@ -1,5 +1,6 @@
 using NovelImageObjectNS;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using TomoRecon;
@@ -79,9 +80,9 @@ namespace NovelQAFusionRegistActivityNS
                 inst.nMTomoAcquisitionModule.listRotationInfoItemSQ[0].RadialPosition?.Length > 0)
             {
                 string strValue = inst.nMTomoAcquisitionModule.listRotationInfoItemSQ[0].RadialPosition[0]?.Trim('\0', ' ');
-                if (null != strValue)
+                if (!string.IsNullOrEmpty(strValue))
                 {
-                    dColFaceToCenterOfFOV = Convert.ToDouble(strValue);
+                    dColFaceToCenterOfFOV = Convert.ToDouble(strValue, CultureInfo.InvariantCulture);
                 }
             }
             reconProto.OSEMParam.ColFaceToCenterOfFOV = dColFaceToCenterOfFOV;
