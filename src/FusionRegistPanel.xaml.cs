@@ -123,11 +123,11 @@ namespace NovelQAFusionRegistActivityNS
         private void UpdateQCResult()
         {
             // Requires Activity to be an NovelQAFusionRegistActivity with a non-null
-            // FusionRegistUnit; otherwise GetFusionRegReuslts returns null.
-            FusionRegistResultsParam fusionRegResults = GetFusionRegReuslts();
+            // FusionRegistUnit; otherwise GetFusionRegResults returns null.
+            FusionRegistResultsParam fusionRegResults = GetFusionRegResults();
 
             UpdateRotateSuggestedGrid(fusionRegResults.rotatedSuggestedGrid);
-            UpdateShiftSuggestedGrid(fusionRegResults.shifSuggestedGrid);
+            UpdateShiftSuggestedGrid(fusionRegResults.shiftSuggestedGrid);
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace NovelQAFusionRegistActivityNS
         /// </summary>
         private void UpdateRegistCorrGrid()
         {
-            FusionRegistResultsParam fusionRegResults = GetFusionRegReuslts();
+            FusionRegistResultsParam fusionRegResults = GetFusionRegResults();
 
             RegistCorr.UpdateBindingData(fusionRegResults.registCorrGrid);
         }
@@ -232,7 +232,7 @@ namespace NovelQAFusionRegistActivityNS
 
             // Order matters: the save runs after the grid update, and the refresh below reads
             // FusionRegResults after both.
-            procUnit.UpdateResitCorrGridData();
+            procUnit.UpdateRegistCorrGridData();
             procUnit.SaveREGCalibration();
 
             // 刷新整体校正表
@@ -262,7 +262,7 @@ namespace NovelQAFusionRegistActivityNS
         /// 获取FusionRegMent检测结果
         /// </summary>
         /// <returns></returns>
-        private FusionRegistResultsParam GetFusionRegReuslts()
+        private FusionRegistResultsParam GetFusionRegResults()
         {
             // Returns null when the activity is not the concrete type or has no FusionRegistUnit.
             NovelQAFusionRegistActivity mActivity = Activity as NovelQAFusionRegistActivity;

@@ -63,19 +63,19 @@ namespace NovelQAFusionRegistActivityNS
         /// a bottom row. Defaults leave the rotation block all zero, so a fresh instance is not the
         /// identity; only fMatrix44 is 1.
         /// </summary>
-        public float fRoated11 = 0.0f;
-        public float fRoated12 = 0.0f;
-        public float fRoated13 = 0.0f;
-        public float fRoated21 = 0.0f;
-        public float fRoated22 = 0.0f;
-        public float fRoated23 = 0.0f;
-        public float fRoated31 = 0.0f;
-        public float fRoated32 = 0.0f;
-        public float fRoated33 = 0.0f;
+        public float fRotated11 = 0.0f;
+        public float fRotated12 = 0.0f;
+        public float fRotated13 = 0.0f;
+        public float fRotated21 = 0.0f;
+        public float fRotated22 = 0.0f;
+        public float fRotated23 = 0.0f;
+        public float fRotated31 = 0.0f;
+        public float fRotated32 = 0.0f;
+        public float fRotated33 = 0.0f;
 
-        public float fTransfrom1 = 0.0f;
-        public float fTransfrom2 = 0.0f;
-        public float fTransfrom3 = 0.0f;
+        public float fTransform1 = 0.0f;
+        public float fTransform2 = 0.0f;
+        public float fTransform3 = 0.0f;
 
         public float fMatrix41 = 0.0f;
         public float fMatrix42 = 0.0f;
@@ -228,7 +228,7 @@ namespace NovelQAFusionRegistActivityNS
         /// <summary>
         /// 平移修正结果表格
         /// </summary>
-        public SuggestedCorrectionsGrid shifSuggestedGrid = new SuggestedCorrectionsGrid();
+        public SuggestedCorrectionsGrid shiftSuggestedGrid = new SuggestedCorrectionsGrid();
 
         /// <summary>
         /// 整体校正表格

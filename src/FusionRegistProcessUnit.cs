@@ -67,9 +67,9 @@ namespace NovelQAFusionRegistActivityNS
             // Shift thresholds for the CT-relative result. Only the X, Y and Z shift thresholds,
             // each 12, are set here. The rotation thresholds keep whatever defaults
             // FusionRegistResultsParam gives them.
-            m_fusionRegResult2CT.shifSuggestedGrid.fXThre = 12;
-            m_fusionRegResult2CT.shifSuggestedGrid.fYThre = 12;
-            m_fusionRegResult2CT.shifSuggestedGrid.fZThre = 12;
+            m_fusionRegResult2CT.shiftSuggestedGrid.fXThre = 12;
+            m_fusionRegResult2CT.shiftSuggestedGrid.fYThre = 12;
+            m_fusionRegResult2CT.shiftSuggestedGrid.fZThre = 12;
         }
 
         public void UnLoadFusionRegistProcessUnit() {
@@ -265,13 +265,13 @@ namespace NovelQAFusionRegistActivityNS
 
             // Width * Height * frames must fit in an int. For example, 128 * 128 * 128 =
             // 2,097,152. The byte buffer later needs four times that amount.
-            int nVolumn = Convert.ToInt32(nWidth * nHeight * frameCount);
+            int nVolume = Convert.ToInt32(nWidth * nHeight * frameCount);
             List<NovelFrame> novelFrames = bOneDet ? inst.GetFrame_NM(1, 1, -1, -1, -1, -1, -1, -1, -1) : inst.GetFrame_NM(1, -1, -1, -1, -1, -1, -1, -1, -1);
             if (novelFrames == null || novelFrames.Count == 0)
             {
                 return false;
             }
-            ushort[] PixelOri = new ushort[nVolumn];
+            ushort[] PixelOri = new ushort[nVolume];
 
 
             for (int i = 0; i < frameCount; i ++)
@@ -287,15 +287,15 @@ namespace NovelQAFusionRegistActivityNS
                 }
             }
 
-            float[] BackDataResult = new float[nVolumn];
-            for (int i = 0; i < nVolumn; i++)
+            float[] BackDataResult = new float[nVolume];
+            for (int i = 0; i < nVolume; i++)
             {
                 BackDataResult[i] = (float)((float)(PixelOri[i]));
             }
 
             using (BinaryWriter binWriter = new BinaryWriter(File.Open(strFilePath, FileMode.Create)))       //不存在的时候写入，否者覆盖
             {
-                byte[] data = new byte[nVolumn * 4];
+                byte[] data = new byte[nVolume * 4];
                 System.Buffer.BlockCopy(BackDataResult, 0, data, 0, data.Length);
                 binWriter.Write(data);
             }
@@ -313,7 +313,7 @@ namespace NovelQAFusionRegistActivityNS
             ushort nHeight = inst.Height;
             long frameCount = m_fusionRegistParam.nCTFrames;
 
-            int nVolumn = Convert.ToInt32(nWidth * nHeight * frameCount);
+            int nVolume = Convert.ToInt32(nWidth * nHeight * frameCount);
             List<NovelInstance> novelFrames = inst.GetFrame_CT();
             if (novelFrames == null || novelFrames.Count == 0)
             {
@@ -333,7 +333,7 @@ namespace NovelQAFusionRegistActivityNS
                 return false;
             }
 
-            short[] PixelOri = new short[nVolumn];
+            short[] PixelOri = new short[nVolume];
 
             float fk = 1.0f;
             float fb = 0.0f;
@@ -364,8 +364,8 @@ namespace NovelQAFusionRegistActivityNS
             }
 
             // 使用float数据
-            float[] BackDataResult = new float[nVolumn];
-            for (int i = 0; i < nVolumn; i++)
+            float[] BackDataResult = new float[nVolume];
+            for (int i = 0; i < nVolume; i++)
             {
                 // Applies the DICOM rescale, value * slope + intercept, to give CT numbers. If the
                 // tags are absent, the parse in GetCTDataRate fails rather than falling back to 1
@@ -377,7 +377,7 @@ namespace NovelQAFusionRegistActivityNS
             {
                 using (BinaryWriter binWriter = new BinaryWriter(File.Open(strFilePath, FileMode.Create)))
                 {
-                    byte[] data = new byte[nVolumn * 4];
+                    byte[] data = new byte[nVolume * 4];
                     System.Buffer.BlockCopy(BackDataResult, 0, data, 0, data.Length);
                     binWriter.Write(data);
                 }
@@ -469,7 +469,7 @@ namespace NovelQAFusionRegistActivityNS
                             bool bIsFeetFirst = false;
                             float fTableHeight = 0f;
 
-                            if (!GetPatientPostion(ref bIsSupine, ref bIsFeetFirst, inst))
+                            if (!GetPatientPosition(ref bIsSupine, ref bIsFeetFirst, inst))
                             {
                                 return;
                             }
@@ -499,7 +499,7 @@ namespace NovelQAFusionRegistActivityNS
             }
         }
 
-        private bool GetPatientPostion(ref bool bSupine, ref bool bFeetFirst, NovelInstance inst)
+        private bool GetPatientPosition(ref bool bSupine, ref bool bFeetFirst, NovelInstance inst)
         {
             if (inst == null)
             {
@@ -629,20 +629,20 @@ namespace NovelQAFusionRegistActivityNS
                 // Output order is row-major 4x4: three rotation entries, then the translation for
                 // each of the first three rows, then the bottom row. Reordering these reads would
                 // swap rotation and shift values.
-                m_fusionRegResult.fusionRegMatrix.fRoated11 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRoated12 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRoated13 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fTransfrom1 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated11 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated12 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated13 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fTransform1 = algoBuf[num++];
 
-                m_fusionRegResult.fusionRegMatrix.fRoated21 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRoated22 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRoated23 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fTransfrom2 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated21 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated22 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated23 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fTransform2 = algoBuf[num++];
 
-                m_fusionRegResult.fusionRegMatrix.fRoated31 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRoated32 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRoated33 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fTransfrom3 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated31 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated32 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated33 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fTransform3 = algoBuf[num++];
 
                 m_fusionRegResult.fusionRegMatrix.fMatrix41 = algoBuf[num++];
                 m_fusionRegResult.fusionRegMatrix.fMatrix42 = algoBuf[num++];
@@ -669,7 +669,7 @@ namespace NovelQAFusionRegistActivityNS
             // Pitch about Y comes from the first matrix column. The entries are scaled by PI/180
             // before Atan2, but both arguments get the same factor, so the angle is unchanged. The
             // result is in radians here and is converted to degrees below.
-            float corrValueY = Convert.ToSingle((Math.Atan2(-param.fusionRegMatrix.fRoated31 * Math.PI / 180.0, Math.Sqrt(Math.Pow(param.fusionRegMatrix.fRoated11, 2) + Math.Pow(param.fusionRegMatrix.fRoated21, 2)) * Math.PI / 180.0)));
+            float corrValueY = Convert.ToSingle((Math.Atan2(-param.fusionRegMatrix.fRotated31 * Math.PI / 180.0, Math.Sqrt(Math.Pow(param.fusionRegMatrix.fRotated11, 2) + Math.Pow(param.fusionRegMatrix.fRotated21, 2)) * Math.PI / 180.0)));
             param.rotatedSuggestedGrid.fYCorr = Convert.ToSingle(corrValueY * 180.0 / Math.PI);
 
             // Gimbal-lock branch: when the Y angle is within 0.01 rad of ±90°, cos(Y) is near zero
@@ -679,7 +679,7 @@ namespace NovelQAFusionRegistActivityNS
                 Math.Abs(Convert.ToSingle(corrValueY + Math.PI / 2.0)) < 0.01)
             {
                 param.rotatedSuggestedGrid.fXCorr = 0;
-                float pitch2 = Convert.ToSingle(Math.Atan2(param.fusionRegMatrix.fRoated12 * Math.PI / 180.0, param.fusionRegMatrix.fRoated22 * Math.PI / 180.0)*180.0 / Math.PI);
+                float pitch2 = Convert.ToSingle(Math.Atan2(param.fusionRegMatrix.fRotated12 * Math.PI / 180.0, param.fusionRegMatrix.fRotated22 * Math.PI / 180.0)*180.0 / Math.PI);
                 // corrValueY is already in radians, so it goes to Sin as it is.
                 param.rotatedSuggestedGrid.fZCorr = Convert.ToSingle(Math.Sin(corrValueY)) * pitch2;
             }
@@ -688,12 +688,12 @@ namespace NovelQAFusionRegistActivityNS
                 // Both Atan2 arguments are divided by the same cos(Y). When cos(Y) is negative,
                 // both signs flip, which moves the angle by 180°. That case is outside the ±90°
                 // window handled above.
-                param.rotatedSuggestedGrid.fZCorr = Convert.ToSingle(Math.Atan2(param.fusionRegMatrix.fRoated21 / Math.Cos(corrValueY) * Math.PI / 180.0, param.fusionRegMatrix.fRoated11 / Math.Cos(corrValueY) * Math.PI / 180.0) * 180.0 / Math.PI);
-                param.rotatedSuggestedGrid.fXCorr = Convert.ToSingle(Math.Atan2(param.fusionRegMatrix.fRoated32 / Math.Cos(corrValueY) * Math.PI / 180.0, param.fusionRegMatrix.fRoated33 / Math.Cos(corrValueY) * Math.PI / 180.0) * 180.0 / Math.PI);
+                param.rotatedSuggestedGrid.fZCorr = Convert.ToSingle(Math.Atan2(param.fusionRegMatrix.fRotated21 / Math.Cos(corrValueY) * Math.PI / 180.0, param.fusionRegMatrix.fRotated11 / Math.Cos(corrValueY) * Math.PI / 180.0) * 180.0 / Math.PI);
+                param.rotatedSuggestedGrid.fXCorr = Convert.ToSingle(Math.Atan2(param.fusionRegMatrix.fRotated32 / Math.Cos(corrValueY) * Math.PI / 180.0, param.fusionRegMatrix.fRotated33 / Math.Cos(corrValueY) * Math.PI / 180.0) * 180.0 / Math.PI);
             }
-            param.shifSuggestedGrid.fXCorr = param.fusionRegMatrix.fTransfrom1;
-            param.shifSuggestedGrid.fYCorr = param.fusionRegMatrix.fTransfrom2;
-            param.shifSuggestedGrid.fZCorr = param.fusionRegMatrix.fTransfrom3;
+            param.shiftSuggestedGrid.fXCorr = param.fusionRegMatrix.fTransform1;
+            param.shiftSuggestedGrid.fYCorr = param.fusionRegMatrix.fTransform2;
+            param.shiftSuggestedGrid.fZCorr = param.fusionRegMatrix.fTransform3;
         }
 
         // 计算ct相对于核素的配准结果(算法返回的结果都是针对核素进行的配准)
@@ -703,9 +703,9 @@ namespace NovelQAFusionRegistActivityNS
             Mat rotateMat = new Mat(3, 3, MatType.CV_32FC1);
             float[] rotateMatdata = new float[9]
             { 
-                NM2CTparam.fusionRegMatrix.fRoated11, NM2CTparam.fusionRegMatrix.fRoated12, NM2CTparam.fusionRegMatrix.fRoated13,
-                NM2CTparam.fusionRegMatrix.fRoated21 , NM2CTparam.fusionRegMatrix.fRoated22 , NM2CTparam.fusionRegMatrix.fRoated23,
-                NM2CTparam.fusionRegMatrix.fRoated31 , NM2CTparam.fusionRegMatrix.fRoated32 , NM2CTparam.fusionRegMatrix.fRoated33
+                NM2CTparam.fusionRegMatrix.fRotated11, NM2CTparam.fusionRegMatrix.fRotated12, NM2CTparam.fusionRegMatrix.fRotated13,
+                NM2CTparam.fusionRegMatrix.fRotated21 , NM2CTparam.fusionRegMatrix.fRotated22 , NM2CTparam.fusionRegMatrix.fRotated23,
+                NM2CTparam.fusionRegMatrix.fRotated31 , NM2CTparam.fusionRegMatrix.fRotated32 , NM2CTparam.fusionRegMatrix.fRotated33
             };
             rotateMat.SetArray(rotateMatdata);
 
@@ -715,16 +715,16 @@ namespace NovelQAFusionRegistActivityNS
             matInv.GetArray(out matInvdata);
             //配准矩阵第4列赋值给NM2CTparam的平移矩阵,需要相反
             Mat NM2CTparam_trans = new Mat(3, 1, MatType.CV_32FC1);
-            float[] NM2CTparam_transdata = new float[3]{NM2CTparam.fusionRegMatrix.fTransfrom1, NM2CTparam.fusionRegMatrix.fTransfrom2, NM2CTparam.fusionRegMatrix.fTransfrom3};
-            CT2NMparam.fusionRegMatrix.fRoated11 = matInvdata[0];
-            CT2NMparam.fusionRegMatrix.fRoated12 = matInvdata[1];
-            CT2NMparam.fusionRegMatrix.fRoated13 = matInvdata[2];
-            CT2NMparam.fusionRegMatrix.fRoated21 = matInvdata[3];
-            CT2NMparam.fusionRegMatrix.fRoated22 = matInvdata[4];
-            CT2NMparam.fusionRegMatrix.fRoated23 = matInvdata[5];
-            CT2NMparam.fusionRegMatrix.fRoated31 = matInvdata[6];
-            CT2NMparam.fusionRegMatrix.fRoated32 = matInvdata[7];
-            CT2NMparam.fusionRegMatrix.fRoated33 = matInvdata[8];
+            float[] NM2CTparam_transdata = new float[3]{NM2CTparam.fusionRegMatrix.fTransform1, NM2CTparam.fusionRegMatrix.fTransform2, NM2CTparam.fusionRegMatrix.fTransform3};
+            CT2NMparam.fusionRegMatrix.fRotated11 = matInvdata[0];
+            CT2NMparam.fusionRegMatrix.fRotated12 = matInvdata[1];
+            CT2NMparam.fusionRegMatrix.fRotated13 = matInvdata[2];
+            CT2NMparam.fusionRegMatrix.fRotated21 = matInvdata[3];
+            CT2NMparam.fusionRegMatrix.fRotated22 = matInvdata[4];
+            CT2NMparam.fusionRegMatrix.fRotated23 = matInvdata[5];
+            CT2NMparam.fusionRegMatrix.fRotated31 = matInvdata[6];
+            CT2NMparam.fusionRegMatrix.fRotated32 = matInvdata[7];
+            CT2NMparam.fusionRegMatrix.fRotated33 = matInvdata[8];
             CT2NMparam.fusionRegMatrix.fMatrix41 = 0;
             CT2NMparam.fusionRegMatrix.fMatrix42 = 0;
             CT2NMparam.fusionRegMatrix.fMatrix43 = 0;
@@ -737,9 +737,9 @@ namespace NovelQAFusionRegistActivityNS
             NM2CTparam_trans.SetArray(NM2CTparam_transdata);  
             NM2CTparam_trans = (-matInv * NM2CTparam_trans);
             NM2CTparam_trans.GetArray(out NM2CTparam_transdata);
-            CT2NMparam.fusionRegMatrix.fTransfrom1 = NM2CTparam_transdata[0];
-            CT2NMparam.fusionRegMatrix.fTransfrom2 = NM2CTparam_transdata[1];
-            CT2NMparam.fusionRegMatrix.fTransfrom3 = NM2CTparam_transdata[2];
+            CT2NMparam.fusionRegMatrix.fTransform1 = NM2CTparam_transdata[0];
+            CT2NMparam.fusionRegMatrix.fTransform2 = NM2CTparam_transdata[1];
+            CT2NMparam.fusionRegMatrix.fTransform3 = NM2CTparam_transdata[2];
 
             // The order of steps matters. The translation is first re-expressed about the
             // electromechanical origin, then the shift suggestion is computed from it, and only
@@ -753,7 +753,7 @@ namespace NovelQAFusionRegistActivityNS
 
             // 变换完成后需要根据CT参考图像（SPECT图像）重新计算
 
-            if (CalElectromechanicalResults.CalSuggestedCorrActions(ref CT2NMparam.shifSuggestedGrid, true) == false)
+            if (CalElectromechanicalResults.CalSuggestedCorrActions(ref CT2NMparam.shiftSuggestedGrid, true) == false)
             {
                 return;
             }
@@ -777,7 +777,7 @@ namespace NovelQAFusionRegistActivityNS
         {
             float initialH = 0;
             float initialL = 0;
-            if (!GetOrigialCoor(ref initialH, ref initialL))
+            if (!GetOriginalCoor(ref initialH, ref initialL))
             {
                 return false;
             }
@@ -796,19 +796,19 @@ namespace NovelQAFusionRegistActivityNS
 
             float[] RotatedMatrix_x = {
                            1 , 0 , 0 , 0 ,
-                           0 , CT2NMparam.fusionRegMatrix.fRoated22 , CT2NMparam.fusionRegMatrix.fRoated23 , 0 ,
-                           0 , CT2NMparam.fusionRegMatrix.fRoated32 , CT2NMparam.fusionRegMatrix.fRoated33 , 0 ,
+                           0 , CT2NMparam.fusionRegMatrix.fRotated22 , CT2NMparam.fusionRegMatrix.fRotated23 , 0 ,
+                           0 , CT2NMparam.fusionRegMatrix.fRotated32 , CT2NMparam.fusionRegMatrix.fRotated33 , 0 ,
                            0 , 0 , 0 , 1};
 
             float[] RotatedMatrix_y = {
-                    CT2NMparam.fusionRegMatrix.fRoated11 , 0 , CT2NMparam.fusionRegMatrix.fRoated13 , 0 ,
+                    CT2NMparam.fusionRegMatrix.fRotated11 , 0 , CT2NMparam.fusionRegMatrix.fRotated13 , 0 ,
                     0 , 1 , 0 , 0 ,
-                    CT2NMparam.fusionRegMatrix.fRoated31 , 0 , CT2NMparam.fusionRegMatrix.fRoated33 , 0 ,
+                    CT2NMparam.fusionRegMatrix.fRotated31 , 0 , CT2NMparam.fusionRegMatrix.fRotated33 , 0 ,
                     0 , 0 , 0 , 1
                     };
             float[] RotatedMatrix_z = {
-                    CT2NMparam.fusionRegMatrix.fRoated11, CT2NMparam.fusionRegMatrix.fRoated12, 0, 0,
-                    CT2NMparam.fusionRegMatrix.fRoated21, CT2NMparam.fusionRegMatrix.fRoated22, 0, 0,
+                    CT2NMparam.fusionRegMatrix.fRotated11, CT2NMparam.fusionRegMatrix.fRotated12, 0, 0,
+                    CT2NMparam.fusionRegMatrix.fRotated21, CT2NMparam.fusionRegMatrix.fRotated22, 0, 0,
                     0, 0, 1, 0,
                     0, 0, 0, 1
                 };
@@ -837,9 +837,9 @@ namespace NovelQAFusionRegistActivityNS
                      0, 0, 1, 0,
                      0, 0, 0, 1
                      };
-            float[] CT2NMparam_transdata = new float[4] { CT2NMparam.fusionRegMatrix.fTransfrom1,
-                                            CT2NMparam.fusionRegMatrix.fTransfrom2,
-                                            CT2NMparam.fusionRegMatrix.fTransfrom3,
+            float[] CT2NMparam_transdata = new float[4] { CT2NMparam.fusionRegMatrix.fTransform1,
+                                            CT2NMparam.fusionRegMatrix.fTransform2,
+                                            CT2NMparam.fusionRegMatrix.fTransform3,
                                             1
                                             };
             CT2NM_Trans.SetArray(CT2NMparam_transdata);
@@ -879,19 +879,19 @@ namespace NovelQAFusionRegistActivityNS
             rotatetemp1 = temp1 * rotatedMatrix_Z * rotatedMatrix_Y * rotatedMatrix_X * temp0 * rotatetemp1;
             rotatetemp1.GetArray(out outTemp);
 
-            CT2NMparam.fusionRegMatrix.fTransfrom1 = outTemp[0];
-            CT2NMparam.fusionRegMatrix.fTransfrom2 = outTemp[1];
-            CT2NMparam.fusionRegMatrix.fTransfrom3 = outTemp[2];
+            CT2NMparam.fusionRegMatrix.fTransform1 = outTemp[0];
+            CT2NMparam.fusionRegMatrix.fTransform2 = outTemp[1];
+            CT2NMparam.fusionRegMatrix.fTransform3 = outTemp[2];
 
             // The shift grid holds the corrected translation, not the raw inverted one.
-            CT2NMparam.shifSuggestedGrid.fXCorr = outTemp[0];
-            CT2NMparam.shifSuggestedGrid.fYCorr = outTemp[1];
-            CT2NMparam.shifSuggestedGrid.fZCorr = outTemp[2];
+            CT2NMparam.shiftSuggestedGrid.fXCorr = outTemp[0];
+            CT2NMparam.shiftSuggestedGrid.fYCorr = outTemp[1];
+            CT2NMparam.shiftSuggestedGrid.fZCorr = outTemp[2];
 
             return true;
         }
 
-        private bool GetOrigialCoor(ref float fH,ref float fL)
+        private bool GetOriginalCoor(ref float fH,ref float fL)
         {
            
             // 读取机电参数
@@ -922,15 +922,15 @@ namespace NovelQAFusionRegistActivityNS
             return true;
         }
 
-        public bool UpdateResitCorrGridData()
+        public bool UpdateRegistCorrGridData()
         {
             m_fusionRegResult2CT.registCorrGrid.fXRotatedCorr =  m_fusionRegResult2CT.rotatedSuggestedGrid.fXCorr ;
             m_fusionRegResult2CT.registCorrGrid.fYRotatedCorr = m_fusionRegResult2CT.rotatedSuggestedGrid.fYCorr;
             m_fusionRegResult2CT.registCorrGrid.fZRotatedCorr = m_fusionRegResult2CT.rotatedSuggestedGrid.fZCorr;
             
-            m_fusionRegResult2CT.registCorrGrid.fXShiftCorr = m_fusionRegResult2CT.shifSuggestedGrid.fXCorr;
-            m_fusionRegResult2CT.registCorrGrid.fYShiftCorr = m_fusionRegResult2CT.shifSuggestedGrid.fYCorr;
-            m_fusionRegResult2CT.registCorrGrid.fZShiftCorr = m_fusionRegResult2CT.shifSuggestedGrid.fZCorr;
+            m_fusionRegResult2CT.registCorrGrid.fXShiftCorr = m_fusionRegResult2CT.shiftSuggestedGrid.fXCorr;
+            m_fusionRegResult2CT.registCorrGrid.fYShiftCorr = m_fusionRegResult2CT.shiftSuggestedGrid.fYCorr;
+            m_fusionRegResult2CT.registCorrGrid.fZShiftCorr = m_fusionRegResult2CT.shiftSuggestedGrid.fZCorr;
 
             return true;
         }
@@ -957,18 +957,18 @@ namespace NovelQAFusionRegistActivityNS
                 CollimatorType = "LEHR";
             }
 
-            int nCollEngryType = 0;  //0低能、1中能、2高能、3超高能
+            int nCollEnergyType = 0;  //0低能、1中能、2高能、3超高能
             if (CollimatorType.StartsWith("H"))
             {
-                nCollEngryType = 2;
+                nCollEnergyType = 2;
             }
 
             string strCurrTime = DateTime.Now.ToString("yyyyMMdd.HHmmss");
             Novel_REG_CalibrationHelper helper = new Novel_REG_CalibrationHelper();
-            string strFilePath = helper.GetREG_CaliFilePath(nCollEngryType);
+            string strFilePath = helper.GetREG_CaliFilePath(nCollEnergyType);
             string strCaliFileName = helper.GetREG_FileName(nAcqMode, CollimatorType, strCurrTime);
 
-            if (!helper.SetCurREG_CaliFileName(nCollEngryType, nAcqMode, strCaliFileName))
+            if (!helper.SetCurREG_CaliFileName(nCollEnergyType, nAcqMode, strCaliFileName))
             {
                 return false;
             }
@@ -978,26 +978,26 @@ namespace NovelQAFusionRegistActivityNS
             // The stored calibration comes from the raw NM-relative result, not the CT-relative
             // result shown through FusionRegResults.
             Novel_REG_CalibrationHelper.REGMatrixParam regMat = new Novel_REG_CalibrationHelper.REGMatrixParam();
-            regMat.X_Offset = m_fusionRegResult.shifSuggestedGrid.fXCorr;
-            regMat.Y_Offset = m_fusionRegResult.shifSuggestedGrid.fYCorr;
-            regMat.Z_Offset = m_fusionRegResult.shifSuggestedGrid.fZCorr;
+            regMat.X_Offset = m_fusionRegResult.shiftSuggestedGrid.fXCorr;
+            regMat.Y_Offset = m_fusionRegResult.shiftSuggestedGrid.fYCorr;
+            regMat.Z_Offset = m_fusionRegResult.shiftSuggestedGrid.fZCorr;
             // The angle fields are filled with rotation angles in degrees, despite the Cosine
             // names.
             regMat.X_Cosine = m_fusionRegResult.rotatedSuggestedGrid.fXCorr;
             regMat.Y_Cosine = m_fusionRegResult.rotatedSuggestedGrid.fYCorr;
             regMat.Z_Cosine = m_fusionRegResult.rotatedSuggestedGrid.fZCorr;
-            regMat.X1 = m_fusionRegResult.fusionRegMatrix.fRoated11;
-            regMat.Y1 = m_fusionRegResult.fusionRegMatrix.fRoated12;
-            regMat.Z1 = m_fusionRegResult.fusionRegMatrix.fRoated13;
-            regMat.TX = m_fusionRegResult.fusionRegMatrix.fTransfrom1;
-            regMat.X2 = m_fusionRegResult.fusionRegMatrix.fRoated21;
-            regMat.Y2 = m_fusionRegResult.fusionRegMatrix.fRoated22;
-            regMat.Z2 = m_fusionRegResult.fusionRegMatrix.fRoated23;
-            regMat.TY = m_fusionRegResult.fusionRegMatrix.fTransfrom2;
-            regMat.X3 = m_fusionRegResult.fusionRegMatrix.fRoated31;
-            regMat.Y3 = m_fusionRegResult.fusionRegMatrix.fRoated32;
-            regMat.Z3 = m_fusionRegResult.fusionRegMatrix.fRoated33;
-            regMat.TZ = m_fusionRegResult.fusionRegMatrix.fTransfrom3;
+            regMat.X1 = m_fusionRegResult.fusionRegMatrix.fRotated11;
+            regMat.Y1 = m_fusionRegResult.fusionRegMatrix.fRotated12;
+            regMat.Z1 = m_fusionRegResult.fusionRegMatrix.fRotated13;
+            regMat.TX = m_fusionRegResult.fusionRegMatrix.fTransform1;
+            regMat.X2 = m_fusionRegResult.fusionRegMatrix.fRotated21;
+            regMat.Y2 = m_fusionRegResult.fusionRegMatrix.fRotated22;
+            regMat.Z2 = m_fusionRegResult.fusionRegMatrix.fRotated23;
+            regMat.TY = m_fusionRegResult.fusionRegMatrix.fTransform2;
+            regMat.X3 = m_fusionRegResult.fusionRegMatrix.fRotated31;
+            regMat.Y3 = m_fusionRegResult.fusionRegMatrix.fRotated32;
+            regMat.Z3 = m_fusionRegResult.fusionRegMatrix.fRotated33;
+            regMat.TZ = m_fusionRegResult.fusionRegMatrix.fTransform3;
             regMat.Default1 = m_fusionRegResult.fusionRegMatrix.fMatrix41;
             regMat.Default2 = m_fusionRegResult.fusionRegMatrix.fMatrix42;
             regMat.Default3 = m_fusionRegResult.fusionRegMatrix.fMatrix43;

@@ -61,7 +61,7 @@ namespace NovelQAFusionRegistActivityNS
             {
                 case TomoRecon.NMTomoReconType.FBP_RECON_METHOD:
                     {
-                        if (!ParseFPBParam(ref reconProto)) { return false; }
+                        if (!ParseFBPParam(ref reconProto)) { return false; }
                         break;
                     }
                 case TomoRecon.NMTomoReconType.OSEM_RECON_METHOD:
@@ -87,7 +87,7 @@ namespace NovelQAFusionRegistActivityNS
         /// </summary>
         /// <param name="reconProto"></param>
         /// <returns></returns>
-        private static bool ParseFPBParam(ref TomoReconParam_Proto_Ex reconProto)
+        private static bool ParseFBPParam(ref TomoReconParam_Proto_Ex reconProto)
         {
             // ReconType is the plain string "FBP". The receiver selects the method from this
             // string, not from the enum.
@@ -751,11 +751,11 @@ namespace NovelQAFusionRegistActivityNS
         /// <summary>
         /// 截取指定标记字符串中间的字符串
         /// </summary>
-        /// <param name="sourse">原始字符串</param>
+        /// <param name="source">原始字符串</param>
         /// <param name="startstr">指定参数的起始标志字符串</param>
         /// <param name="endstr">指定参数的终止标志字符串</param>
         /// <returns>指定两个字符串中间位置的字符</returns>
-        public static string MidStrEx(string sourse, string startstr, string endstr)
+        public static string MidStrEx(string source, string startstr, string endstr)
         {
             string result = string.Empty;
             int startindex, endindex;
@@ -763,12 +763,12 @@ namespace NovelQAFusionRegistActivityNS
             {
                 // IndexOf(string) is culture-sensitive. With the ASCII delimiters used here, it
                 // behaves like an ordinal search.
-                startindex = sourse.IndexOf(startstr);
+                startindex = source.IndexOf(startstr);
                 if (startindex == -1)
                     return result;
                 // Searches from just past the start marker. For ":=" on "a := 5;" the rest is "
                 // 5;".
-                string tmpstr = sourse.Substring(startindex + startstr.Length);
+                string tmpstr = source.Substring(startindex + startstr.Length);
                 // An empty endstr disables the end search, so the value runs to the end of the
                 // line. The MPH template relies on this.
                 if (string.Compare(endstr, "") != 0)

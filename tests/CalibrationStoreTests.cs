@@ -27,16 +27,16 @@ namespace NovelQAFusionRegistActivityNS.Tests
             var nmResult = (FusionRegistResultsParam)typeof(FusionRegistProcessUnit)
                 .GetField("m_fusionRegResult", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(unit);
             FieldInfo[] matrixFields = typeof(FusionRegistMatrix).GetFields();
-            string[] rowMajor = { "fRoated11", "fRoated12", "fRoated13", "fTransfrom1", "fRoated21", "fRoated22", "fRoated23", "fTransfrom2",
-                                  "fRoated31", "fRoated32", "fRoated33", "fTransfrom3", "fMatrix41", "fMatrix42", "fMatrix43", "fMatrix44" };
+            string[] rowMajor = { "fRotated11", "fRotated12", "fRotated13", "fTransform1", "fRotated21", "fRotated22", "fRotated23", "fTransform2",
+                                  "fRotated31", "fRotated32", "fRotated33", "fTransform3", "fMatrix41", "fMatrix42", "fMatrix43", "fMatrix44" };
             for (int i = 0; i < 16; i++)
             {
                 matrixFields.Single(field => field.Name == rowMajor[i]).SetValue(nmResult.fusionRegMatrix, i + 1f);
             }
             unit.FusionRegResults.rotatedSuggestedGrid.fYCorr = 0.3f;
-            unit.FusionRegResults.shifSuggestedGrid.fZCorr = -4.5f;
+            unit.FusionRegResults.shiftSuggestedGrid.fZCorr = -4.5f;
 
-            Assert.True(unit.UpdateResitCorrGridData());
+            Assert.True(unit.UpdateRegistCorrGridData());
             Assert.Equal(0.3f, unit.FusionRegResults.registCorrGrid.fYRotatedCorr);
             Assert.Equal(-4.5f, unit.FusionRegResults.registCorrGrid.fZShiftCorr);
             Assert.True(unit.SaveREGCalibration());
