@@ -13,7 +13,7 @@ namespace NovelQAFusionRegistActivityNS
         /// <summary>
         /// 电机变量列表
         /// </summary>
-        public static readonly string[] FusionRegist_Setting_String = new string[] {
+        public static readonly string[] Electromechanical_Action_String = new string[] {
             "A、C顺时针旋转，B、D逆时针旋转",
             "A、C逆时针旋转，B、D顺时针旋转",
             "EFGH逆时针旋转",
@@ -25,7 +25,7 @@ namespace NovelQAFusionRegistActivityNS
         };
 
         /// <summary>
-        /// Each value indexes FusionRegist_Setting_String, so the enum order and the string order
+        /// Each value indexes Electromechanical_Action_String, so the enum order and the string order
         /// must stay aligned. FusionRegist_Total_Number equals the array length, 8, and is not a
         /// valid index.
         /// </summary>
@@ -221,7 +221,7 @@ namespace NovelQAFusionRegistActivityNS
         {
             // eType must be one of the eight motion values; FusionRegist_Total_Number would index
             // past the array end.
-            string electStr = FusionRegist_Setting_String[(int)eType];
+            string electStr = Electromechanical_Action_String[(int)eType];
             // Splits on the full-width comma only; an ASCII comma in the table would leave both
             // motor groups on one line.
             List<string> strList = new List<string>(electStr.Split('，'));

@@ -616,7 +616,7 @@ namespace NovelQAFusionRegistActivityNS
             string log1 = Convert.ToString(nSize);
             m_logger.info(log);
             m_logger.info(log1);
-            int num  = 0;
+            int index = 0;
             // The matrix fields are only filled when the native output is exactly 16 floats (64
             // bytes). Otherwise they keep their previous values, yet MatrixToAngleShift and
             // TransResults2CT still run on them. The method then returns false.
@@ -629,25 +629,25 @@ namespace NovelQAFusionRegistActivityNS
                 // Output order is row-major 4x4: three rotation entries, then the translation for
                 // each of the first three rows, then the bottom row. Reordering these reads would
                 // swap rotation and shift values.
-                m_fusionRegResult.fusionRegMatrix.fRotated11 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRotated12 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRotated13 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fTransform1 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated11 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fRotated12 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fRotated13 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fTransform1 = algoBuf[index++];
 
-                m_fusionRegResult.fusionRegMatrix.fRotated21 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRotated22 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRotated23 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fTransform2 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated21 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fRotated22 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fRotated23 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fTransform2 = algoBuf[index++];
 
-                m_fusionRegResult.fusionRegMatrix.fRotated31 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRotated32 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fRotated33 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fTransform3 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fRotated31 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fRotated32 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fRotated33 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fTransform3 = algoBuf[index++];
 
-                m_fusionRegResult.fusionRegMatrix.fMatrix41 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fMatrix42 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fMatrix43 = algoBuf[num++];
-                m_fusionRegResult.fusionRegMatrix.fMatrix44 = algoBuf[num++];
+                m_fusionRegResult.fusionRegMatrix.fMatrix41 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fMatrix42 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fMatrix43 = algoBuf[index++];
+                m_fusionRegResult.fusionRegMatrix.fMatrix44 = algoBuf[index++];
             }
             m_logger.info("GetOutput end");
 
@@ -896,15 +896,15 @@ namespace NovelQAFusionRegistActivityNS
            
             // 读取机电参数
             string strFile = "..\\Config\\QCConfig\\FusionRegist\\ElectromechanicalParam.ini";
-            NovelSettings_INI QNASSetting = new NovelSettings_INI();
-            if (!QNASSetting.Load(strFile, true))
+            NovelSettings_INI inihelper = new NovelSettings_INI();
+            if (!inihelper.Load(strFile, true))
             {
                 return false;
             }
 
             // If the ini file lacks a key, the defaults 988 for H and 830.5 for L are used. The
             // file must still load, or the whole correction is skipped.
-            string[] str = QNASSetting.GetProfileString("OriginalCorr", "H", "988");
+            string[] str = inihelper.GetProfileString("OriginalCorr", "H", "988");
             if (str.Length == 0)
             {
                 return false;
@@ -912,7 +912,7 @@ namespace NovelQAFusionRegistActivityNS
             fH = Convert.ToSingle(str[0]);
 
             str = null;
-            str = QNASSetting.GetProfileString("OriginalCorr", "L", "830.5");
+            str = inihelper.GetProfileString("OriginalCorr", "L", "830.5");
             if (str.Length == 0)
             {
                 return false;

@@ -133,9 +133,9 @@ namespace NovelQAFusionRegistActivityNS
 
             // The z origin comes from the slice with the smallest InstanceNumber among the
             // siblings, not from the instance passed in.
-            foreach (NovelImageContainer subImget in inst.ParentImageContainer._SubImageContainers)
+            foreach (NovelImageContainer subContainer in inst.ParentImageContainer._SubImageContainers)
             {
-                NovelInstance inner = subImget as NovelInstance;
+                NovelInstance inner = subContainer as NovelInstance;
                 if (ReferenceEquals(null, inner))
                     continue;
 
@@ -150,10 +150,9 @@ namespace NovelQAFusionRegistActivityNS
             string[] strImagePosition = inst.DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
 
             //获取CT几何中心
-            int frameCount = inst.Width;
-            // Width is used as the x count and Height as the y count despite the variable names.
-            int lineWidth = inst.Height;
-            int instanceNumber = Convert.ToInt32(inst.ParentImageContainer.GetImageCount());
+            int columnCount = inst.Width;
+            int rowCount = inst.Height;
+            int sliceCount = Convert.ToInt32(inst.ParentImageContainer.GetImageCount());
 
             // DICOM PixelSpacing lists the row spacing first, so index 1 is the x (column) step
             // and index 0 is the y step.
@@ -168,9 +167,9 @@ namespace NovelQAFusionRegistActivityNS
                 float originY = Convert.ToSingle(strImagePosition[1]);
                 float originZ = templateZPos;
 
-                float centerOffsetX = (frameCount - 1) * xPixelSize * 0.5f;
-                float centerOffsetY = (lineWidth - 1) * yPixelSize * 0.5f;
-                float centerOffsetZ = (instanceNumber - 1) * zPixelSize * 0.5f;
+                float centerOffsetX = (columnCount - 1) * xPixelSize * 0.5f;
+                float centerOffsetY = (rowCount - 1) * yPixelSize * 0.5f;
+                float centerOffsetZ = (sliceCount - 1) * zPixelSize * 0.5f;
 
                 float[] inv2Z = { ctTransPlaneToPatientMatrix[2],
                                 ctTransPlaneToPatientMatrix[6],
@@ -254,19 +253,19 @@ namespace NovelQAFusionRegistActivityNS
             if (strModality == "CT")
             {
                 //通过两个Instance相减获取向量，然后同后续定义的x,y,z向量求点积获取cos值
-                string[] sitkImage1Pos = ((inst.ParentImageContainer._SubImageContainers[0] as NovelInstance) as NovelInstance).DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
+                string[] firstSlicePos = ((inst.ParentImageContainer._SubImageContainers[0] as NovelInstance) as NovelInstance).DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
 
-                string[] sitkImage2Pos = ((inst.ParentImageContainer._SubImageContainers.Last() as NovelInstance) as NovelInstance).DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
+                string[] lastSlicePos = ((inst.ParentImageContainer._SubImageContainers.Last() as NovelInstance) as NovelInstance).DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
 
-                float subVecX = Convert.ToSingle(sitkImage2Pos[0]) - Convert.ToSingle(sitkImage1Pos[0]);
-                float subVecY = Convert.ToSingle(sitkImage2Pos[1]) - Convert.ToSingle(sitkImage1Pos[1]);
-                float subVecZ = Convert.ToSingle(sitkImage2Pos[2]) - Convert.ToSingle(sitkImage1Pos[2]);
+                float subVecX = Convert.ToSingle(lastSlicePos[0]) - Convert.ToSingle(firstSlicePos[0]);
+                float subVecY = Convert.ToSingle(lastSlicePos[1]) - Convert.ToSingle(firstSlicePos[1]);
+                float subVecZ = Convert.ToSingle(lastSlicePos[2]) - Convert.ToSingle(firstSlicePos[2]);
 
                 // If the first and last positions are equal the length is zero and the division
                 // gives NaN, which makes the test below false.
-                float temp = Convert.ToSingle(Math.Sqrt(Math.Pow(subVecX, 2) + Math.Pow(subVecY, 2) + Math.Pow(subVecZ, 2)));
+                float stepLength = Convert.ToSingle(Math.Sqrt(Math.Pow(subVecX, 2) + Math.Pow(subVecY, 2) + Math.Pow(subVecZ, 2)));
 
-                float[] subVec = { subVecX / temp, subVecY / temp, subVecZ / temp };
+                float[] subVec = { subVecX / stepLength, subVecY / stepLength, subVecZ / stepLength };
 
                 float[] orientationFlagVec = { fVecZ[0], fVecZ[1], fVecZ[2] };
 
@@ -352,15 +351,15 @@ namespace NovelQAFusionRegistActivityNS
             bool bFlag = false;
             // Uses the matrix stored in the DICOM only when it has exactly 16 values; otherwise it
             // falls back to the calibration tables.
-            string[] GetRstrlst = (inst.DcmFileObj as IDicomFileNMBase)?.fodicomNMNovelAcqModel?.GetRegistrationMatrix();
+            string[] registrationMatrixValues = (inst.DcmFileObj as IDicomFileNMBase)?.fodicomNMNovelAcqModel?.GetRegistrationMatrix();
 
             //注意：如果Dicom本身没有配置值，需要用32个为0.000000的数赋值；如果Dicom文件中这个无值为NULL，则不能覆盖默认值和文件中的值（重要重要）
-            if (16 == GetRstrlst?.Length)
+            if (16 == registrationMatrixValues?.Length)
             {
                 bFlag = true;
                 for (int j = 0; (j < 16); j++)
                 {
-                    fRegistMatrix[j] = Convert.ToSingle(GetRstrlst[j]);
+                    fRegistMatrix[j] = Convert.ToSingle(registrationMatrixValues[j]);
                 }
             }
             else

@@ -133,23 +133,23 @@ namespace NovelQAFusionRegistActivityNS
         private void OpenCTImgDialog()
         {
             #region CT检验
-            Microsoft.Win32.OpenFileDialog BrowseDiog = new Microsoft.Win32.OpenFileDialog();
-            BrowseDiog.Multiselect = true;
-            var dialogResult = BrowseDiog.ShowDialog();
+            Microsoft.Win32.OpenFileDialog browseDialog = new Microsoft.Win32.OpenFileDialog();
+            browseDialog.Multiselect = true;
+            var dialogResult = browseDialog.ShowDialog();
             if (dialogResult == true)
             {
-                System.Collections.Generic.List<NovelInstance> dicomFileNames = new System.Collections.Generic.List<NovelInstance>();
-                System.Collections.Generic.List<NovelInstance> temporaryDicomFileNames = new System.Collections.Generic.List<NovelInstance>();
-                foreach (var attFileName in BrowseDiog.FileNames)
+                System.Collections.Generic.List<NovelInstance> dicomInstances = new System.Collections.Generic.List<NovelInstance>();
+                System.Collections.Generic.List<NovelInstance> ctInstances = new System.Collections.Generic.List<NovelInstance>();
+                foreach (var attFileName in browseDialog.FileNames)
                 {
-                    NovelStudyTree.Instance().OpenDicomFile(attFileName, ref dicomFileNames);
+                    NovelStudyTree.Instance().OpenDicomFile(attFileName, ref dicomInstances);
                     // The list is passed by ref, so each file's instances are copied out before
                     // the next file is opened; only the first one becomes CT input.
-                    temporaryDicomFileNames.AddRange(dicomFileNames.ToArray());
+                    ctInstances.AddRange(dicomInstances.ToArray());
                 }
-                if (0 != temporaryDicomFileNames.Count)
+                if (0 != ctInstances.Count)
                 {
-                    m_fusionRegistUnit.SetInputCTData(temporaryDicomFileNames[0]);
+                    m_fusionRegistUnit.SetInputCTData(ctInstances[0]);
                 }
             }
             #endregion
@@ -158,19 +158,19 @@ namespace NovelQAFusionRegistActivityNS
         private void OpenSpectImgDialog()
         {
             #region SPECT检验
-            Microsoft.Win32.OpenFileDialog BrowseDiog_Spect = new Microsoft.Win32.OpenFileDialog();
-            BrowseDiog_Spect.Multiselect = false;
-            var dialogResult_Spect = BrowseDiog_Spect.ShowDialog();
+            Microsoft.Win32.OpenFileDialog browseDialog_Spect = new Microsoft.Win32.OpenFileDialog();
+            browseDialog_Spect.Multiselect = false;
+            var dialogResult_Spect = browseDialog_Spect.ShowDialog();
             if (dialogResult_Spect == true)
             {
-                System.Collections.Generic.List<NovelInstance> dicomFileNames_Spect = new System.Collections.Generic.List<NovelInstance>();
-                foreach (var attFileName in BrowseDiog_Spect.FileNames)
+                System.Collections.Generic.List<NovelInstance> spectInstances = new System.Collections.Generic.List<NovelInstance>();
+                foreach (var attFileName in browseDialog_Spect.FileNames)
                 {
-                    NovelStudyTree.Instance().OpenDicomFile(attFileName, ref dicomFileNames_Spect);
+                    NovelStudyTree.Instance().OpenDicomFile(attFileName, ref spectInstances);
                 }
-                if (0 != dicomFileNames_Spect.Count)
+                if (0 != spectInstances.Count)
                 {
-                    m_fusionRegistUnit.SetInputSpectData(dicomFileNames_Spect[0]);
+                    m_fusionRegistUnit.SetInputSpectData(spectInstances[0]);
                 }
             }
             #endregion

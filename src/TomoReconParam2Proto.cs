@@ -175,13 +175,13 @@ namespace NovelQAFusionRegistActivityNS
                         line = sr.ReadLine();
                         // Only spaces are trimmed. A key indented with a tab does not match, and
                         // that line is skipped.
-                        string filterText = line.Trim(' ');
+                        string trimmedLine = line.Trim(' ');
                         // The first key in FILTER_SETTING_STRING that the line starts with wins.
                         // Its array index is then cast to Filter_SETTING, so the string array and
                         // the enum must list the keys in the same order. A key that is a prefix of
                         // another must come after it, or it captures that key's lines. (StartsWith
                         // already implies Contains.)
-                        int iEntryIndex = Array.FindIndex(TomoRecon.FilterParam_InputFile.FILTER_SETTING_STRING, 0, strItem => filterText.Contains(strItem) && filterText.StartsWith(strItem));
+                        int iEntryIndex = Array.FindIndex(TomoRecon.FilterParam_InputFile.FILTER_SETTING_STRING, 0, strItem => trimmedLine.Contains(strItem) && trimmedLine.StartsWith(strItem));
                         // Lines that match no key are skipped. Examples are comments, blank lines
                         // and unknown settings.
                         if (iEntryIndex == -1) { continue; }
@@ -388,10 +388,10 @@ namespace NovelQAFusionRegistActivityNS
                     while (!sr.EndOfStream)
                     {
                         line = sr.ReadLine();
-                        string filterText = line.Trim(' ');
+                        string trimmedLine = line.Trim(' ');
                         // The same ordering rule applies: the index into FBP_RECON_SETTING_STRING
                         // is cast to FBP_RECON_SETTING, so the two must stay aligned.
-                        int iEntryIndex = Array.FindIndex(TomoRecon.FBPReconParam_InputFile.FBP_RECON_SETTING_STRING, 0, strItem => filterText.Contains(strItem) && filterText.StartsWith(strItem));
+                        int iEntryIndex = Array.FindIndex(TomoRecon.FBPReconParam_InputFile.FBP_RECON_SETTING_STRING, 0, strItem => trimmedLine.Contains(strItem) && trimmedLine.StartsWith(strItem));
                         if (iEntryIndex == -1) { continue; }
 
                         switch ((TomoRecon.FBPReconParam_InputFile.FBP_RECON_SETTING)iEntryIndex)
@@ -546,10 +546,10 @@ namespace NovelQAFusionRegistActivityNS
                     while (!sr.EndOfStream)
                     {
                         line = sr.ReadLine();
-                        string filterText = line.Trim(' ');
+                        string trimmedLine = line.Trim(' ');
                         // The index is cast to SPECT_OSEM_RECON_SETTING, so
                         // SPECT_OSEM_RECON_SETTING_STRING must keep the enum's order.
-                        int iEntryIndex = Array.FindIndex(TomoRecon.OSEMReconParam_InputFile.SPECT_OSEM_RECON_SETTING_STRING, 0, strItem => filterText.Contains(strItem) && filterText.StartsWith(strItem));
+                        int iEntryIndex = Array.FindIndex(TomoRecon.OSEMReconParam_InputFile.SPECT_OSEM_RECON_SETTING_STRING, 0, strItem => trimmedLine.Contains(strItem) && trimmedLine.StartsWith(strItem));
                         if (iEntryIndex == -1) { continue; }
 
                         switch ((TomoRecon.OSEMReconParam_InputFile.SPECT_OSEM_RECON_SETTING)iEntryIndex)
@@ -894,10 +894,10 @@ namespace NovelQAFusionRegistActivityNS
                     while (!sr.EndOfStream)
                     {
                         line = sr.ReadLine();
-                        string filterText = line.Trim(' ');
+                        string trimmedLine = line.Trim(' ');
                         // The index into MPHRECON_SETTING_STRING is cast to MPHRECON_SETTING, so
                         // both must keep the same order.
-                        int iEntryIndex = Array.FindIndex(MPHRecon.MPHRecon_InputFile.MPHRECON_SETTING_STRING, 0, strItem => filterText.Contains(strItem) && filterText.StartsWith(strItem));
+                        int iEntryIndex = Array.FindIndex(MPHRecon.MPHRecon_InputFile.MPHRECON_SETTING_STRING, 0, strItem => trimmedLine.Contains(strItem) && trimmedLine.StartsWith(strItem));
                         if (iEntryIndex == -1) { continue; }
                         switch ((MPHRecon.MPHRecon_InputFile.MPHRECON_SETTING)iEntryIndex)
                         {
@@ -956,11 +956,11 @@ namespace NovelQAFusionRegistActivityNS
                                             // At end of file ReadLine returns null, and Trim
                                             // throws. The catch then fails the whole MPH parse.
                                             line = sr.ReadLine();
-                                            filterText = line.Trim(' ');
+                                            trimmedLine = line.Trim(' ');
                                             // A line out of sequence stops the list early. That
                                             // line has already been consumed, so if it holds
                                             // another setting, that setting is lost.
-                                            if (!filterText.Contains(startStr) || !filterText.StartsWith(startStr)) { break; }
+                                            if (!trimmedLine.Contains(startStr) || !trimmedLine.StartsWith(startStr)) { break; }
                                         }
                                         string mlStr = MidStrEx(line, pareStartFlag, pareEndFlag).Trim(' ');
                                         string[] mlStrs = mlStr.Split(new char[] { ',' });
