@@ -290,7 +290,7 @@ namespace NovelQAFusionRegistActivityNS
             float[] BackDataResult = new float[nVolume];
             for (int i = 0; i < nVolume; i++)
             {
-                BackDataResult[i] = (float)((float)(PixelOri[i]));
+                BackDataResult[i] = PixelOri[i];
             }
 
             using (BinaryWriter binWriter = new BinaryWriter(File.Open(strFilePath, FileMode.Create)))       //不存在的时候写入，否者覆盖
@@ -370,7 +370,7 @@ namespace NovelQAFusionRegistActivityNS
                 // Applies the DICOM rescale, value * slope + intercept, to give CT numbers. If the
                 // tags are absent, the parse in GetCTDataRate fails rather than falling back to 1
                 // and 0.
-                BackDataResult[i] = (float)((float)(PixelOri[i])) * fk + fb;
+                BackDataResult[i] = PixelOri[i] * fk + fb;
             }
 
             if (!File.Exists(strFilePath))       //不存在的时候写入，否者覆盖
@@ -455,14 +455,14 @@ namespace NovelQAFusionRegistActivityNS
                 string modality = inst.DcmFileObj.fodicomGeneralSeriesModule.GetModality();
                 if (modality == "NM")
                 {
-                    List<NMDetectorItem> detectorInfo = ((inst.DcmFileObj as DicomFileAPI.NM.IDicomFileNMBase).fodicomNMDetectorModule as DicomFileAPI.NM.IDicomFileNMDetector).GetDetectorInfoSQ();
+                    List<NMDetectorItem> detectorInfo = (inst.DcmFileObj as DicomFileAPI.NM.IDicomFileNMBase).fodicomNMDetectorModule.GetDetectorInfoSQ();
                     if (detectorInfo.Count > 0)
                     {
-                        NMDetectorItem detectorItem = (NMDetectorItem)detectorInfo[0];
+                        NMDetectorItem detectorItem = detectorInfo[0];
                         string[] position = detectorItem.ImagePositionPatient;
                         if (position.Length == 3)
                         {
-                            imgPosition.z = (float)Convert.ToSingle(position[2]);
+                            imgPosition.z = Convert.ToSingle(position[2]);
                             imgPosition.x = -m_fusionRegistParam.fSPECTPixelSizex * (m_fusionRegistParam.nSPECTXDimSize - 1) * 0.5f;
                             
                             bool bIsSupine = false;
@@ -474,7 +474,7 @@ namespace NovelQAFusionRegistActivityNS
                                 return;
                             }
 
-                            List<NMRotationInfoItem> rotationInfo = ((inst.DcmFileObj as DicomFileAPI.NM.IDicomFileNMBase) as DicomFileAPI.NM.IDicomFileNMTomo).fodicomNMTomoAcquisitionModule.GetNMRotationInfoSQ();
+                            List<NMRotationInfoItem> rotationInfo = (inst.DcmFileObj as DicomFileAPI.NM.IDicomFileNMTomo).fodicomNMTomoAcquisitionModule.GetNMRotationInfoSQ();
                             if (rotationInfo.Count > 0)
                             {
                                 fTableHeight = Convert.ToSingle(rotationInfo[0].TableHeight);
@@ -493,9 +493,9 @@ namespace NovelQAFusionRegistActivityNS
             }
             else
             {
-                imgPosition.x = (float)Convert.ToSingle(imgPositionStr[0]);
-                imgPosition.y = (float)Convert.ToSingle(imgPositionStr[1]);
-                imgPosition.z = (float)Convert.ToSingle(imgPositionStr[2]);
+                imgPosition.x = Convert.ToSingle(imgPositionStr[0]);
+                imgPosition.y = Convert.ToSingle(imgPositionStr[1]);
+                imgPosition.z = Convert.ToSingle(imgPositionStr[2]);
             }
         }
 
@@ -945,7 +945,7 @@ namespace NovelQAFusionRegistActivityNS
             {
                 return false;
             }
-            NMDetectorItem detectorItem = (NMDetectorItem)detectorInfo[0];
+            NMDetectorItem detectorItem = detectorInfo[0];
             string CollimatorType = detectorItem.CollimatorGridName;
             // Unknown collimator names fall back to LEHR. Only names starting with H, which here
             // means HEGP, map to energy type 2. All others use 0.

@@ -129,7 +129,7 @@ namespace NovelQAFusionRegistActivityNS
             // used as the origin.
             float templateZPos = 1000000.0f;
 
-            int minInstance = Convert.ToInt32(1000000);
+            int minInstance = 1000000;
 
             // The z origin comes from the slice with the smallest InstanceNumber among the
             // siblings, not from the instance passed in.
@@ -141,7 +141,7 @@ namespace NovelQAFusionRegistActivityNS
 
                 if (minInstance > inner.InstanceNumber)
                 {
-                    minInstance = Convert.ToInt32(inner.InstanceNumber);
+                    minInstance = inner.InstanceNumber;
                     string[] ImagePosition = inner.DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
                     templateZPos = Convert.ToSingle(ImagePosition[2]);
                 }
@@ -210,7 +210,7 @@ namespace NovelQAFusionRegistActivityNS
             if (null == nSeries)
                 return;
 
-            fThickness = (float)(Convert.ToSingle(Utils2020.utils.getSliceThickness(nSeries)));
+            fThickness = Convert.ToSingle(Utils2020.utils.getSliceThickness(nSeries));
         }
 
         /// <summary>
@@ -228,7 +228,7 @@ namespace NovelQAFusionRegistActivityNS
             float[] fVecZ = null;
             string[] strImageOrientationPatient = inst.DcmFileObj.fodicomImagePlaneModule.GetImageOrientationPatient();
 
-            if (strImageOrientationPatient != null && Enumerable.Count(strImageOrientationPatient) == 6)
+            if (strImageOrientationPatient != null && strImageOrientationPatient.Length == 6)
             {
                 float[] fVecX = { Convert.ToSingle(strImageOrientationPatient[0]), Convert.ToSingle(strImageOrientationPatient[1]),
                               Convert.ToSingle(strImageOrientationPatient[2]) };//0020,0037 Image Orientation (Patient)
@@ -253,9 +253,9 @@ namespace NovelQAFusionRegistActivityNS
             if (strModality == "CT")
             {
                 //通过两个Instance相减获取向量，然后同后续定义的x,y,z向量求点积获取cos值
-                string[] firstSlicePos = ((inst.ParentImageContainer._SubImageContainers[0] as NovelInstance) as NovelInstance).DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
+                string[] firstSlicePos = (inst.ParentImageContainer._SubImageContainers[0] as NovelInstance).DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
 
-                string[] lastSlicePos = ((inst.ParentImageContainer._SubImageContainers.Last() as NovelInstance) as NovelInstance).DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
+                string[] lastSlicePos = (inst.ParentImageContainer._SubImageContainers.Last() as NovelInstance).DcmFileObj.fodicomImagePlaneModule.GetImagePositionPatient();
 
                 float subVecX = Convert.ToSingle(lastSlicePos[0]) - Convert.ToSingle(firstSlicePos[0]);
                 float subVecY = Convert.ToSingle(lastSlicePos[1]) - Convert.ToSingle(firstSlicePos[1]);

@@ -41,8 +41,8 @@ namespace NovelQAFusionRegistActivityNS
             strFilePath += reconProto.OSEMParam.StrProjectionFileName;
             reconProto.OSEMParam.NPrjDataOffSet = 0;
             reconProto.OSEMParam.NPrjDataType = 1;
-            reconProto.OSEMParam.NPrjXDimSize = (int)inst.Width;
-            reconProto.OSEMParam.NPrjZDimSize = (int)inst.Height;
+            reconProto.OSEMParam.NPrjXDimSize = inst.Width;
+            reconProto.OSEMParam.NPrjZDimSize = inst.Height;
             reconProto.OSEMParam.NNumOfPrjViews = nNumFrames;
             // Each subset takes a quarter of the views, rounded down, so fewer than four frames
             // gives a subset size of zero.
@@ -102,8 +102,8 @@ namespace NovelQAFusionRegistActivityNS
             }
             param.FilterParam.NOrigDataType = 1;
             param.FilterParam.NOrigDataOffSet = 0;
-            param.FilterParam.NXDimSize = (int)inst.Width;
-            param.FilterParam.NYDimSize = (int)inst.Height;
+            param.FilterParam.NXDimSize = inst.Width;
+            param.FilterParam.NYDimSize = inst.Height;
             param.FilterParam.NZDimSize = nFrames;
             param.FilterParam.FPixelSizeX = Convert.ToSingle(inst.PixelSpacing[1]);
             param.FilterParam.FPixelSizeY = Convert.ToSingle(inst.PixelSpacing[0]);
@@ -133,8 +133,8 @@ namespace NovelQAFusionRegistActivityNS
             // The filter input file name is appended to the caller's path.
             strFilePath += reconProto.FilterParam.StrOrigFileName;
             DetectorInfo detInfo = utils.getDetectorInfo(inst);
-            reconProto.FBPParam.NPrjXDimSize = (int)inst.Width;
-            reconProto.FBPParam.NPrjZDimSize = (int)inst.Height;
+            reconProto.FBPParam.NPrjXDimSize = inst.Width;
+            reconProto.FBPParam.NPrjZDimSize = inst.Height;
             reconProto.FBPParam.NNumOfPrjViews = nNumFrames;
             reconProto.FBPParam.NNumOfGates = 1;
             reconProto.FBPParam.FPrjBinSize = Convert.ToSingle(inst.PixelSpacing[1]);
