@@ -94,21 +94,18 @@ namespace NovelQAFusionRegistActivityNS
                 return false;
             }
             param.fXShiftOneCircle = Convert.ToSingle(strvalue[0]);
-            strvalue = null;
             strvalue = inihelper.GetProfileString("Electromechanical", "XDegreeOneCircle", "0.2");
             if (strvalue.Length == 0)
             {
                 return false;
             }
             param.fXDegreeOneCircle = Convert.ToSingle(strvalue[0]);
-            strvalue = null;
             strvalue = inihelper.GetProfileString("Electromechanical", "YShiftOneCircle", "2.0");
             if (strvalue.Length == 0)
             {
                 return false;
             }
             param.fYShiftOneCircle = Convert.ToSingle(strvalue[0]);
-            strvalue = null;
             strvalue = inihelper.GetProfileString("Electromechanical", "YDegreeOneCircle", "0.285");
             if (strvalue.Length == 0)
             {

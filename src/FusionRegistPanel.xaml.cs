@@ -271,9 +271,7 @@ namespace NovelQAFusionRegistActivityNS
             FusionRegistProcessUnit fusionRegUnit = mActivity.FusionRegistUnit;
             if (fusionRegUnit == null) return null;
 
-            FusionRegistResultsParam fusionRegResults = fusionRegUnit.FusionRegResults;
-
-            return fusionRegResults;
+            return fusionRegUnit.FusionRegResults;
         }
         #endregion
     }

@@ -77,7 +77,7 @@ namespace NovelQAFusionRegistActivityNS
             // 配准测试
             if (m_Algorithm != IntPtr.Zero)
             {
-                bool bRet = AlgorithWrapper.UnloadAlgorith(m_Algorithm);
+                AlgorithWrapper.UnloadAlgorith(m_Algorithm);
                 AlgorithWrapper.UnloadDll();
             }
             System.Diagnostics.Debug.WriteLine("UnLoadFusionRegistProcessUnit end");
@@ -125,9 +125,7 @@ namespace NovelQAFusionRegistActivityNS
             }
  
             // 调用配准算法进行计算
-            bool bRet = Calculate(inputParamFilePath);
- 
-            return bRet;
+            return Calculate(inputParamFilePath);
         }
 
 
@@ -591,8 +589,7 @@ namespace NovelQAFusionRegistActivityNS
             int nRet = AlgorithWrapper.Calculate(m_Algorithm, strParFilePath, "", 0);
             if (nRet != 0)
             {
-                string str = Convert.ToString(nRet);
-                str = "AlgorithWrapper Calculate error " + str;
+                string str = "AlgorithWrapper Calculate error " + Convert.ToString(nRet);
                 m_logger.info(str);
                 MessageBox.Show(str);
                 return false;
@@ -612,10 +609,8 @@ namespace NovelQAFusionRegistActivityNS
             AlgorithWrapper.GetOutput(m_Algorithm, ref ptrAlgoBuf, ref nAlgoOutLen);
 
             bool bSucceed = false;
-            string log = Convert.ToString(nAlgoOutLen);
-            string log1 = Convert.ToString(nSize);
-            m_logger.info(log);
-            m_logger.info(log1);
+            m_logger.info(Convert.ToString(nAlgoOutLen));
+            m_logger.info(Convert.ToString(nSize));
             int index = 0;
             // The matrix fields are only filled when the native output is exactly 16 floats (64
             // bytes). Otherwise they keep their previous values, yet MatrixToAngleShift and
@@ -711,8 +706,7 @@ namespace NovelQAFusionRegistActivityNS
 
             Mat matInv = new Mat(3, 3, MatType.CV_32FC1);
             Cv2.Invert(rotateMat, matInv);
-            float[] matInvdata = new float[9];
-            matInv.GetArray(out matInvdata);
+            matInv.GetArray(out float[] matInvdata);
             //配准矩阵第4列赋值给NM2CTparam的平移矩阵,需要相反
             Mat NM2CTparam_trans = new Mat(3, 1, MatType.CV_32FC1);
             float[] NM2CTparam_transdata = new float[3]{NM2CTparam.fusionRegMatrix.fTransform1, NM2CTparam.fusionRegMatrix.fTransform2, NM2CTparam.fusionRegMatrix.fTransform3};
@@ -730,9 +724,6 @@ namespace NovelQAFusionRegistActivityNS
             CT2NMparam.fusionRegMatrix.fMatrix43 = 0;
             CT2NMparam.fusionRegMatrix.fMatrix44 = 1;
 
-            // Reads element 3 of the inverted matrix, the second row's first entry. The value is
-            // not used afterwards.
-            float scaleVal = matInv.Get<float>(3);
 
             NM2CTparam_trans.SetArray(NM2CTparam_transdata);  
             NM2CTparam_trans = (-matInv * NM2CTparam_trans);
@@ -853,10 +844,9 @@ namespace NovelQAFusionRegistActivityNS
 
             Mat rotatetemp = new Mat(4, 4, MatType.CV_32FC1);
             Cv2.Invert(rotatedMatrix_X, rotatetemp);
-            Mat rotatetemp1 = new Mat(4, 1, MatType.CV_32FC1);
             // The translation vector is conjugated by the X rotation about the H-shifted origin.
             // The trailing 1 in CT2NM_Trans makes the 4x4 translations apply to it.
-            rotatetemp1 = ForwardT * rotatedMatrix_X * ReverseT * CT2NM_Trans;
+            Mat rotatetemp1 = ForwardT * rotatedMatrix_X * ReverseT * CT2NM_Trans;
             // rotatetemp is the inverse of the X rotation. Together with rotatedMatrix_X, it
             // cancels out inside this product. What remains is the Y rotation placed about the
             // combined H and L offsets.
@@ -864,8 +854,7 @@ namespace NovelQAFusionRegistActivityNS
 
             Mat temp0 = new Mat(4, 4, MatType.CV_32FC1);
             Mat temp1 = new Mat(4, 4, MatType.CV_32FC1);
-            float[] outTemp = new float[4];
-            rotatetemp1.GetArray(out outTemp);
+            rotatetemp1.GetArray(out float[] outTemp);
             // The intermediate point is packed as a pure translation matrix, temp1, so the Z·Y·X
             // rotation can be applied about that point through temp1 and its inverse, temp0.
             float[] out1 = { 1, 0, 0, outTemp[0],
@@ -911,7 +900,6 @@ namespace NovelQAFusionRegistActivityNS
             }
             fH = Convert.ToSingle(str[0]);
 
-            str = null;
             str = inihelper.GetProfileString("OriginalCorr", "L", "830.5");
             if (str.Length == 0)
             {
@@ -1156,8 +1144,7 @@ namespace NovelQAFusionRegistActivityNS
             {
                 return false;
             }
-            bool isMPH = MPHDicomDefine.IsMPH(m_instSpect);
-            return isMPH;
+            return MPHDicomDefine.IsMPH(m_instSpect);
         }
         private int getAcqMode(NovelInstance inst)
         {

@@ -171,10 +171,6 @@ namespace NovelQAFusionRegistActivityNS
                 float centerOffsetY = (rowCount - 1) * yPixelSize * 0.5f;
                 float centerOffsetZ = (sliceCount - 1) * zPixelSize * 0.5f;
 
-                float[] inv2Z = { ctTransPlaneToPatientMatrix[2],
-                                ctTransPlaneToPatientMatrix[6],
-                                ctTransPlaneToPatientMatrix[10]};
-
                 // When the series runs against the slice normal the z offset is negated, so the
                 // centre sits below the first slice instead of above it.
                 centerOffsetZ = IsInvertZCT(inst) ? -centerOffsetZ : centerOffsetZ;
@@ -339,11 +335,7 @@ namespace NovelQAFusionRegistActivityNS
             else if (16 != fRegistMatrix.Length)
                 return false;
 
-            bool bFlag = false;
-
-            bFlag = GetRegistMatrixFromFile(ref fRegistMatrix, inst);
-
-            return bFlag;
+            return GetRegistMatrixFromFile(ref fRegistMatrix, inst);
         }
 
         private static bool GetRegistMatrixFromDCM(ref float[] fRegistMatrix, NovelInstance inst)
@@ -388,7 +380,6 @@ namespace NovelQAFusionRegistActivityNS
             else if (16 != fRegistMatrix.Length)
                 return false;
 
-            bool bFlag = false;
             int nDataTypeIndex = 0;
             string acqMode = "H";
 
@@ -424,8 +415,7 @@ namespace NovelQAFusionRegistActivityNS
 
 
             Novel_REG_CalibrationHelper novel_REG_CaliHelper = new Novel_REG_CalibrationHelper();
-            Novel_REG_CalibrationHelper.REGMatrixParam pParam = new Novel_REG_CalibrationHelper.REGMatrixParam();
-            pParam = novel_REG_CaliHelper.Get_REGMatrixParam(nDataTypeIndex, acqMode, detectortype);
+            Novel_REG_CalibrationHelper.REGMatrixParam pParam = novel_REG_CaliHelper.Get_REGMatrixParam(nDataTypeIndex, acqMode, detectortype);
 
             if (null == pParam) { return false; }
 

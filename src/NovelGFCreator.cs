@@ -21,8 +21,7 @@ namespace NovelQAFusionRegistActivityNS
             switch (strClassName)
             {
                 case "NovelQAFusionRegistActivity":
-                    NovelGeneralActivity.NovelGeneralActivity genAtv = new NovelQAFusionRegistActivity();
-                    obj = genAtv;
+                    obj = new NovelQAFusionRegistActivity();
                     break;
                 default:
                     break;

@@ -202,8 +202,7 @@ namespace NovelQAFusionRegistActivityNS
 
         public void GetReconDir()
         {
-            BusMessage getRecon;
-            getRecon = new BusMessage();
+            BusMessage getRecon = new BusMessage();
 
             if (m_fusionRegistUnit.IsMPHIn())
             {

@@ -5,8 +5,7 @@ namespace NovelGeneralFactoryNS
         public NovelGeneralCreatorNS.INovelGeneralCreator CreateGFCreator()
         {
             // A new creator is built on every call; nothing is cached.
-            NovelQAFusionRegistActivityNS.NovelGFCreator creator = new NovelQAFusionRegistActivityNS.NovelGFCreator();
-            return creator;
+            return new NovelQAFusionRegistActivityNS.NovelGFCreator();
         }
     }
 }
