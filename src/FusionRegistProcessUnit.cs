@@ -600,7 +600,7 @@ namespace NovelQAFusionRegistActivityNS
             float[] algoBuf  = new float[nAlgoLen];
             // Marshal.SizeOf(float) is 4, so the expected output size is 4 * 16 = 64 bytes.
             int ItemSize = System.Runtime.InteropServices.Marshal.SizeOf(algoBuf[0]);
-            int nSize = ItemSize * 16;
+            int nSize = ItemSize * nAlgoLen;
 
             IntPtr ptrAlgoBuf = IntPtr.Zero;
             int nAlgoOutLen = 0;

@@ -151,7 +151,7 @@ namespace NovelQAFusionRegistActivityNS
 
             // The path is the templates root plus a fixed relative file name. The root must not
             // end in a backslash, or the path gets a doubled separator.
-            string paramPath = NovelPathHelper.AlgorithmHelper.AlgorithmNEMA_TemplatesPath + string.Format(@"\Recon\Filter_Template.par");
+            string paramPath = NovelPathHelper.AlgorithmHelper.AlgorithmNEMA_TemplatesPath + @"\Recon\Filter_Template.par";
 
             // A missing file is reported to both the debug output and the console, and returns
             // false before any field is changed.
@@ -370,7 +370,7 @@ namespace NovelQAFusionRegistActivityNS
             if (fbpParam == null) { fbpParam = new TomoRecon.FBPReconParam(); }
 
             // Same layout as the filter template: ":=" opens a value and ";" closes it.
-            string paramPath = NovelPathHelper.AlgorithmHelper.AlgorithmNEMA_TemplatesPath + string.Format(@"\Recon\FBP_Recon_Template.par");
+            string paramPath = NovelPathHelper.AlgorithmHelper.AlgorithmNEMA_TemplatesPath + @"\Recon\FBP_Recon_Template.par";
 
             if (!System.IO.File.Exists(paramPath))
             {
@@ -525,7 +525,7 @@ namespace NovelQAFusionRegistActivityNS
 
             // The OSEM template uses a different delimiter from the filter and FBP files, set
             // below.
-            string paramPath = NovelPathHelper.AlgorithmHelper.AlgorithmNEMA_TemplatesPath + string.Format(@"\Recon\OSEM_Recon_Template.par");
+            string paramPath = NovelPathHelper.AlgorithmHelper.AlgorithmNEMA_TemplatesPath + @"\Recon\OSEM_Recon_Template.par";
 
             if (!System.IO.File.Exists(paramPath))
             {
@@ -873,7 +873,7 @@ namespace NovelQAFusionRegistActivityNS
 
             // This template is an .ini file read with the same line scanner. Keys are prefixes and
             // values follow "=".
-            string paramPath = NovelPathHelper.AlgorithmHelper.AlgorithmNEMA_TemplatesPath + string.Format(@"\Recon\MPH_Recon_Template.ini");
+            string paramPath = NovelPathHelper.AlgorithmHelper.AlgorithmNEMA_TemplatesPath + @"\Recon\MPH_Recon_Template.ini";
 
             if (!System.IO.File.Exists(paramPath))
             {
