@@ -219,7 +219,8 @@ namespace NovelQAFusionRegistActivityNS
                     reconProto.OSEMParam.StrCpOrbitFileName = strOrbitFile;
                 }
             }
-            // Always returns true, even when inst is null or the orbit file could not be written.
+            // Once the templates are read this returns true, even when inst is null or the orbit file
+            // could not be written.
             return true;
         }
     }
